@@ -1,0 +1,179 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Windows.Forms;
+using PrinterSetup;
+using Xunit;
+
+namespace PrinterSetup.Tests
+{
+    public class ScanTests : IDisposable
+    {
+        readonly string tmp = Path.Combine(Path.GetTempPath(), "scantests_" + Guid.NewGuid().ToString("N"));
+        readonly List<StandIn> stands = new List<StandIn>();
+
+        public ScanTests() { Directory.CreateDirectory(tmp); }
+
+        public void Dispose()
+        {
+            foreach (StandIn stand in stands) stand.Dispose();
+            try { Directory.Delete(tmp, true); } catch { }
+        }
+
+        void Stand(string host, int port, string args) { stands.Add(new StandIn(host, port, args)); }
+
+        [Fact]
+        public void SmbScanFolder_MakesTheFolderThenStopsAtTheWindowsAccount()
+        {
+            string path = Path.Combine(tmp, "Scan");
+            var log = new List<string>();
+            Exception ex = Assert.ThrowsAny<Exception>(() => ScanShare.Run(path, "scan", "scan", "pass1234", true, true, log.Add));
+            Assert.StartsWith("스캔 계정을 준비하지 못했어요: ", ex.Message);
+            Assert.True(Directory.Exists(path));
+            Assert.Contains("  폴더 생성: " + path, log);
+        }
+
+        // The password, share-name and account checks come after the Windows share lookup, which fails here.
+        [Fact]
+        public void SmbPanel_RefusesANetworkPathAndStopsAtTheShareLookupHere()
+        {
+            var panel = new SmbScanPanel(null);
+            Func<string, string, string> run = delegate(string path, string pass)
+            {
+                TestUi.Field<TextBox>(panel, "txtPath").Text = path;
+                TestUi.Field<TextBox>(panel, "txtPass").Text = pass;
+                return TestUi.Answering(() => TestUi.Call(panel, "Run")).FirstOrDefault();
+            };
+            Assert.StartsWith("저장 폴더는 이 PC의 전체 경로로", run(@"\\server\scan", "pass1234"));
+            Assert.Contains("netapi32", run(tmp, "12"));
+        }
+
+        [Fact]
+        public void SmbPcCheck_ReportsAMissingFolderAndStopsAtTheShareHere()
+        {
+            string missing = Path.Combine(tmp, "none");
+            Assert.Equal("저장 폴더(" + missing + ")가 없어요. [스캔 폴더 만들기]를 다시 눌러 주세요.",
+                ScanTest.PcCheck("127.0.0.1", "scan", "scan", "pass1234", missing, delegate { }));
+            Assert.NotNull(ScanTest.PcCheck("127.0.0.1", "scan", "scan", "pass1234", tmp, delegate { }));
+        }
+
+        [Fact]
+        public void FtpConnectionTest_WritesIntoTheFolderAndReportsAWrongPassword()
+        {
+            int port = StandIn.FreePort();
+            Stand("127.0.0.1", port, "-m pyftpdlib -i 127.0.0.1 -p " + port + " -w -d " + tmp + " -u scan -P pass1234");
+            Assert.Null(FtpConnectionTest.Check("127.0.0.1", port, tmp, "scan", "pass1234", "/"));
+            Assert.Empty(Directory.GetFiles(tmp));
+            Assert.Equal("FTP 로그인 실패. 스캔 계정·비밀번호를 확인해 주세요.",
+                FtpConnectionTest.Check("127.0.0.1", port, tmp, "scan", "wrong", "/"));
+        }
+
+        [Fact]
+        public void SmtpTest_MailArrivesWithTheBodyAndAWrongPasswordIsALoginFailure()
+        {
+            int port = StandIn.FreePort();
+            string box = Path.Combine(tmp, "mail");
+            Stand("127.0.0.1", port, "stubs/smtp_server.py" + " 127.0.0.1 " + port + " scan@test.local mailpw " + box);
+            SmtpTest.Send("127.0.0.1", port, "없음", "scan@test.local", "mailpw", "scan@test.local", "to@test.local");
+            string mail = File.ReadAllText(Directory.GetFiles(box)[0]);
+            string b64 = mail.Substring(mail.IndexOf("\r\n\r\n", StringComparison.Ordinal)).Replace("\r\n", "");
+            string body = Encoding.UTF8.GetString(Convert.FromBase64String(b64));
+            Assert.Contains("X-Rcpt: <to@test.local>", mail);
+            Assert.StartsWith(Settings.CompanyName + " " + Settings.ProductName + " 스캔 메일 테스트입니다.", body);
+            var ex = Assert.Throws<SmtpAuthException>(() =>
+                SmtpTest.Send("127.0.0.1", port, "없음", "scan@test.local", "wrong", "scan@test.local", "to@test.local"));
+            Assert.StartsWith("로그인 실패: 아이디/비밀번호를 확인하거나", ex.Message);
+            Assert.Single(Directory.GetFiles(box));
+        }
+
+        [Fact]
+        public void BoxConnectionTest_AnswersForAWebAddressAndFailsForAClosedOne()
+        {
+            Stand("127.0.0.41", 80, "-m http.server 80 --bind 127.0.0.41 --directory " + tmp);
+            using (var shell = new MainForm())
+            {
+                IntPtr handle = shell.Handle;
+                var panel = new BoxScanPanel(shell);
+                Func<string, string> test = delegate(string ip)
+                {
+                    TestUi.Field<ComboBox>(panel, "cboIp").Text = ip;
+                    TestUi.Click(TestUi.Field<Button>(panel, "btnRun"));
+                    TestUi.Call(panel, "TestConnection");
+                    var detail = TestUi.Field<Label>(TestUi.Field<object>(panel, "stepTest"), "detail");
+                    TestUi.WaitFor(() => detail.Text != "복합기 웹 응답 확인 중...", 10000);
+                    return detail.Text;
+                };
+                Assert.StartsWith("복합기 웹 연결 정상.", test("127.0.0.41"));
+                Assert.DoesNotContain("정상", test("127.0.0.42"));
+            }
+        }
+
+        [Fact]
+        public void NasScannerCatalog_DownloadsAndVerifiesAndRefusesATamperedFile()
+        {
+            string root = Path.Combine(tmp, "nas");
+            Directory.CreateDirectory(Path.Combine(root, "scanner"));
+            File.Copy(Path.Combine(StandIn.Root, "stubs/server/scanner-catalog.json"), Path.Combine(root, "scanner-catalog.json"));
+            foreach (string f in Directory.GetFiles(Path.Combine(StandIn.Root, "stubs/server/scanner")))
+                File.Copy(f, Path.Combine(root, "scanner", Path.GetFileName(f)));
+            int port = StandIn.FreePort();
+            Stand("127.0.0.1", port, "-m http.server " + port + " --bind 127.0.0.1 --directory " + root);
+            string url = "http://127.0.0.1:" + port + "/", cache = Path.Combine(tmp, "cache");
+            Action<string, string> download = delegate(string file, string dest) { Downloader.DownloadFile(url, file, dest, null); };
+
+            List<ScannerPackage> list = ScannerPackages.Parse(Downloader.DownloadBytes(url, "scanner-catalog.json"));
+            ScannerPackage exe = list.Find(p => p.File.EndsWith(".exe")), twain = KyoceraTwain.Find(list);
+            Assert.Equal(2, list.Count);
+            Assert.Equal("scanner/Kyocera_TWAIN_MA3500cifx.zip", twain.File);
+            ScannerInstaller.StartInfo(ScannerPackages.Prepare(exe, cache, true, download));
+            string setup = ScannerPackages.Prepare(twain, cache, true, download);
+            Assert.EndsWith(Path.Combine("expanded", "TWAIN", "Setup.exe"), setup);
+            Assert.True(KyoceraTwain.LooksInstallShield(setup));
+
+            string served = Path.Combine(root, exe.File);
+            byte[] bytes = File.ReadAllBytes(served);
+            bytes[bytes.Length - 2] ^= 1;
+            File.WriteAllBytes(served, bytes);
+            var ex = Assert.Throws<InvalidDataException>(() => ScannerPackages.Prepare(exe, cache, true, download));
+            Assert.StartsWith("다운로드 파일의 크기 또는 SHA256이 다릅니다.", ex.Message);
+        }
+
+        [Fact]
+        public void LocalScanSettings_TakesOnlyAFolderOnThisPc()
+        {
+            foreach (string bad in new[] { @"\\server\scan", "//server/scan", "scan", "" })
+                Assert.StartsWith("저장 폴더는 이 PC의 전체 경로로", Assert.Throws<ArgumentException>(() => LocalScanSettings.LocalPath(bad)).Message);
+            string root = Path.GetPathRoot(tmp);
+            Assert.StartsWith("드라이브 전체가 아니라", Assert.Throws<ArgumentException>(() => LocalScanSettings.LocalPath(root)).Message);
+            string sub = Path.Combine(tmp, "Scan");
+            Assert.Equal(sub, LocalScanSettings.LocalPath(" " + sub + Path.DirectorySeparatorChar + " "));
+            Assert.True(LocalScanSettings.SamePath(sub + Path.DirectorySeparatorChar, Path.Combine(tmp, "x", "..", "SCAN")));
+            Assert.False(LocalScanSettings.SamePath(sub, tmp));
+        }
+
+        [Fact]
+        public void KyoceraTwain_PicksTheMa3500PackageAndReadsInstallShieldAndExitCodes()
+        {
+            Func<string, string, ScannerPackage> pkg = delegate(string brand, string title) { return new ScannerPackage { Brand = brand, Title = title, File = title + ".zip" }; };
+            ScannerPackage any = pkg("KYOCERA", "TWAIN Driver"), ma = pkg("교세라", "MA3500cifx TWAIN");
+            Assert.Same(ma, KyoceraTwain.Find(new List<ScannerPackage> { pkg("Canon", "TWAIN"), any, ma }));
+            Assert.Same(any, KyoceraTwain.Find(new List<ScannerPackage> { any, pkg("교세라", "WIA") }));
+            Assert.Null(KyoceraTwain.Find(new List<ScannerPackage> { pkg("Canon", "ScanGear") }));
+
+            string plain = Path.Combine(tmp, "plain.exe"), shield = Path.Combine(tmp, "setup.exe");
+            byte[] data = new byte[(1 << 20) + 64];
+            data[0] = (byte)'M'; data[1] = (byte)'Z';
+            File.WriteAllBytes(plain, data);
+            byte[] mark = Encoding.Unicode.GetBytes("InstallShield");
+            Buffer.BlockCopy(mark, 0, data, (1 << 20) - 7, mark.Length);
+            File.WriteAllBytes(shield, data);
+            Assert.False(KyoceraTwain.LooksInstallShield(plain));
+            Assert.True(KyoceraTwain.LooksInstallShield(shield));
+
+            Assert.True(KyoceraTwain.SilentOk(0) && KyoceraTwain.SilentOk(3010) && KyoceraTwain.SilentOk(1641));
+            Assert.False(KyoceraTwain.SilentOk(1603));
+        }
+    }
+}

@@ -1,0 +1,145 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+namespace PrinterSetup.Tests
+{
+    public class ShellTests
+    {
+        // A range on loopback where no SNMP agent answers.
+        const string EmptyRange = "127.0.1.";
+
+        static IEnumerable<T> All<T>(Control root) where T : Control { return TestUi.All<T>(root); }
+
+        static MainForm Open()
+        {
+            MainForm shell = new MainForm();
+            shell.Show();
+            All<TextBox>(shell.Install).First().Text = EmptyRange;
+            Application.DoEvents();
+            return shell;
+        }
+
+        static Button Back(MainForm shell) { return All<Button>(shell).First(b => b.Text == "← 처음으로"); }
+
+        [Fact]
+        public void HomeTilesOpenTheirViewsAndBackReturnsHome()
+        {
+            using (MainForm shell = Open())
+            {
+                HomeView home = All<HomeView>(shell).Single();
+                Assert.True(home.Visible);
+                Assert.False(Back(shell).Visible);
+                Func<Control>[] views =
+                {
+                    () => shell.Install,
+                    () => All<TabControl>(shell).Single().Parent,
+                    () => All<FixView>(shell).Single(),
+                    () => All<SupportView>(shell).Single(),
+                };
+                List<Tile> tiles = All<Tile>(home).ToList();
+                Assert.Equal(4, tiles.Count);
+                for (int i = 0; i < 4; i++)
+                {
+                    TestUi.Click(tiles[i]);
+                    Application.DoEvents();
+                    Assert.True(views[i]().Visible);
+                    Assert.False(home.Visible);
+                    Back(shell).PerformClick();
+                    Assert.True(home.Visible);
+                }
+                Assert.Equal(new[] { "SMB 공유 폴더", "FTP", "BOX", "E-MAIL" },
+                    All<TabControl>(shell).Single().TabPages.Cast<TabPage>().Select(p => p.Text));
+            }
+        }
+
+        [Fact]
+        public void WorkInProgressKeepsTheViewAndRefusesClosing()
+        {
+            MainForm shell = Open();
+            shell.OpenInstall();
+            shell.Install.Busy = true;
+            shell.UpdateWorkState();
+            Assert.False(Back(shell).Enabled);
+            shell.OpenHome();
+            Assert.True(shell.Install.Visible);
+
+            Assert.Equal("작업이 진행 중이에요. 끝난 뒤에 닫아 주세요.", TestUi.Answering(shell.Close).Single());
+            Assert.False(shell.IsDisposed);
+
+            shell.Install.Busy = false;
+            shell.UpdateWorkState();
+            Back(shell).PerformClick();
+            Assert.True(All<HomeView>(shell).Single().Visible);
+            shell.Close();
+            Assert.True(shell.IsDisposed);
+        }
+
+        [Fact]
+        public void SupportReportSaysNoneFoundWhenNoPrinterAnswers()
+        {
+            using (MainForm shell = Open())
+            {
+                shell.OpenSupport();
+                TextBox report = All<TextBox>(All<SupportView>(shell).Single()).Single();
+                TestUi.WaitFor(() => report.Text.Contains("검색 대역: "), 60000);
+                Assert.Contains("2. PC 이름 : " + Environment.MachineName, report.Text);
+                Assert.Contains("검색 대역: " + EmptyRange, report.Text);
+                Assert.Contains("네트워크에서 검색된 프린터 없음", report.Text);
+            }
+        }
+
+        [Fact]
+        public void SetupLeaseSingleInstanceAndReentrantInstall()
+        {
+            string name = @"Local\PrinterSetup.Tests." + Guid.NewGuid().ToString("N");
+            using (SetupLease first = SetupLease.TryEnter(name))
+            {
+                Assert.NotNull(first);
+                Assert.Null(SetupLease.TryEnter(name));
+            }
+            using (SetupLease again = SetupLease.TryEnter(name)) Assert.NotNull(again);
+
+            ManualResetEvent entered = new ManualResetEvent(false);
+            Thread other = new Thread(delegate() { using (SetupLease.EnterInstall()) entered.Set(); });
+            using (SetupLease.EnterInstall())
+            {
+                using (SetupLease.EnterInstall()) { }
+                other.Start();
+                Assert.False(entered.WaitOne(500));
+            }
+            Assert.True(entered.WaitOne(5000));
+            other.Join();
+        }
+
+        [Fact]
+        public void SettingsFileOverridesBuiltInValues()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "shelltests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            string phone = Settings.Phone;
+            List<string> servers = Settings.ServerUrls;
+            string[] ids = Settings.RemoteAdminIds;
+            try
+            {
+                File.WriteAllText(Path.Combine(dir, Settings.FileName),
+                    "# test\nPhone = 02-000-0000\nServerUrls=http://127.0.0.1:8080/ ; ftp://127.0.0.1/pnr/\nRemoteAdminIds=관리자1=viewer-a;관리자2=viewer-b\nbroken line\n");
+                Settings.LoadOverrides(dir);
+                Assert.Equal("02-000-0000", Settings.Phone);
+                Assert.Equal(new[] { "http://127.0.0.1:8080/", "ftp://127.0.0.1/pnr/" }, Settings.ServerUrls);
+                Assert.Equal("viewer-b", SeetrolPrefill.UserFor("관리자2"));
+                Assert.Throws<InvalidOperationException>(() => SeetrolPrefill.UserFor("관리자3"));
+            }
+            finally
+            {
+                Settings.Phone = phone; Settings.ServerUrls = servers; Settings.RemoteAdminIds = ids;
+                Directory.Delete(dir, true);
+            }
+        }
+    }
+}
