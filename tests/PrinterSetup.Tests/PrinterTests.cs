@@ -57,6 +57,11 @@ namespace PrinterSetup.Tests
                         "127.0.0.12 Canon iR-ADV C3530 / Canon iR-ADV C3530 UFR II" },
                         TestUi.Field<ListView>(view, "lv").Items.Cast<ListViewItem>()
                             .Select(i => i.SubItems[1].Text + " " + i.Text + " / " + i.SubItems[2].Text));
+
+
+                    // [설치하기] reaches the Windows print spooler, which is not here: the view's own error status.
+                    foreach (ListViewItem i in TestUi.Field<ListView>(view, "lv").Items) i.Checked = i.Index == 0;
+                    Assert.StartsWith("오류: winspool.drv", run("StartInstall"));
                 }
             }
             finally { Settings.ServerUrls = saved; }

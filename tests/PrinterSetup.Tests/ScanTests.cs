@@ -123,7 +123,15 @@ namespace PrinterSetup.Tests
             string url = "http://127.0.0.1:" + port + "/", cache = Path.Combine(tmp, "cache");
             Action<string, string> download = delegate(string file, string dest) { Downloader.DownloadFile(url, file, dest, null); };
 
-            List<ScannerPackage> list = ScannerPackages.Parse(Downloader.DownloadBytes(url, "scanner-catalog.json"));
+            Settings.ScannerServerUrls = new List<string> { "http://127.0.0.1:1/", url };
+            List<ScannerPackage> list;
+            using (var nas = new ScannerNasDialog(null))
+            {
+                nas.Show();
+                ListBox shown = TestUi.Field<ListBox>(nas, "list");
+                Assert.True(TestUi.WaitFor(() => shown.Items.Count == 2));
+                list = shown.Items.Cast<ScannerPackage>().ToList();
+            }
             ScannerPackage exe = list.Find(p => p.File.EndsWith(".exe")), twain = KyoceraTwain.Find(list);
             Assert.Equal(2, list.Count);
             Assert.Equal("scanner/Kyocera_TWAIN_MA3500cifx.zip", twain.File);

@@ -28,6 +28,24 @@ namespace PrinterSetup.Tests
         static Button Back(MainForm shell) { return All<Button>(shell).First(b => b.Text == "← 처음으로"); }
 
         [Fact]
+        public void BothStartsStopAtTheGateAndTheCustomerEditionRefusesAdminAndASecondInstance()
+        {
+            MethodInfo main = typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
+            MethodInfo ftp = typeof(StandaloneFtpProgram).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
+            List<object> codes = new List<object>();
+            List<string> shown = TestUi.Answering(delegate
+            {
+                codes.Add(main.Invoke(null, new object[] { new[] { "/admin" } }));
+                codes.Add(main.Invoke(null, new object[] { new string[0] }));
+                ftp.Invoke(null, null);
+                using (SetupLease.TryEnter(@"Local\LormeRia.Main")) codes.Add(main.Invoke(null, new object[] { new string[0] }));
+            });
+            const string gate = "배포용 비밀번호가 아직 설정되지 않았어요.\r\n대표님용 비밀번호 설정 도구로 배포 파일을 먼저 만들어 주세요.";
+            Assert.Equal(new[] { "관리자 도구는 대표·직원용에서 사용할 수 있어요.", gate, gate, "PNR 프로그램이 이미 실행 중이에요. 열린 창을 확인해 주세요." }, shown);
+            Assert.Equal(new object[] { 1, 1, 1 }, codes);
+        }
+
+        [Fact]
         public void HomeTilesOpenTheirViewsAndBackReturnsHome()
         {
             using (MainForm shell = Open())
@@ -81,16 +99,18 @@ namespace PrinterSetup.Tests
         }
 
         [Fact]
-        public void SupportReportSaysNoneFoundWhenNoPrinterAnswers()
+        public void SupportReportListsThisPcAndTheStandInPrinterInTheSearchRange()
         {
+            using (new StandIn("127.0.0.11", 9100, "stubs/snmp_agent.py 127.0.0.11 \"SINDOH D450\""))
             using (MainForm shell = Open())
             {
+                All<TextBox>(shell.Install).First().Text = "127.0.0.";
                 shell.OpenSupport();
                 TextBox report = All<TextBox>(All<SupportView>(shell).Single()).Single();
-                TestUi.WaitFor(() => report.Text.Contains("검색 대역: "), 60000);
+                Assert.True(TestUi.WaitFor(() => report.Text.Contains("검색 대역: "), 60000), report.Text);
                 Assert.Contains("2. PC 이름 : " + Environment.MachineName, report.Text);
-                Assert.Contains("검색 대역: " + EmptyRange, report.Text);
-                Assert.Contains("네트워크에서 검색된 프린터 없음", report.Text);
+                Assert.Contains("검색된 복합기: 1대" + Environment.NewLine + "[01] SINDOH D450", report.Text);
+                Assert.Contains("IP주소: 127.0.0.11", report.Text);
             }
         }
 

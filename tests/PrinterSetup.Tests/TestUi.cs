@@ -15,9 +15,9 @@ namespace PrinterSetup.Tests
     {
         const BindingFlags Any = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static;
 
-        // Runs the action while a timer answers each MessageBox with OK and hands the first other modal form to `dialog`;
+        // Runs the action while a timer answers each MessageBox with `answer` and hands the first other modal form to `dialog`;
         // returns the message boxes' texts.
-        public static List<string> Answering(Action action, Action<Form> dialog = null)
+        public static List<string> Answering(Action action, Action<Form> dialog = null, DialogResult answer = DialogResult.OK)
         {
             List<string> messages = new List<string>();
             bool handed = false;
@@ -30,7 +30,7 @@ namespace PrinterSetup.Tests
                         if (open.GetType().Name == "MessageBoxForm")
                         {
                             messages.Add(Field<string>(open, "msgbox_text"));
-                            open.DialogResult = DialogResult.OK;
+                            open.DialogResult = answer;
                             open.Close();
                         }
                         else if (dialog != null && !handed) { handed = true; dialog(open); }
