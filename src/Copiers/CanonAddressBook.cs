@@ -99,19 +99,10 @@ namespace PrinterSetup
             log("캐논 " + c.ModelName + " " + fields["type"].ToUpperInvariant() + " 주소 [" + name + "] " + (old != null ? "수정" : "신규 저장") + " 확인");
         }
 
-        internal static void CheckSmb(string name, string host, string share, string user)
-        {
-            CopierAbbr.CheckName(name, 32);
-            if (!Regex.IsMatch(host ?? "", @"^[A-Za-z0-9_.-]{1,64}$") || !Regex.IsMatch(share ?? "", @"^[A-Za-z0-9_.$-]{1,40}$")
-                || !Regex.IsMatch(user ?? "", @"^[A-Za-z0-9_.-]{1,32}$"))
-                throw new ArgumentException("받을 PC·공유 이름·스캔 계정을 영문·숫자로 확인해 주세요.");
-        }
-
         public static string Register(Client client, string name, string host, string share, string user, string pass,
             Action<string> log, bool oneTouch)
         {
-            CheckSmb(name, host, share, user);
-            if (string.IsNullOrEmpty(pass)) throw new ArgumentException("스캔 계정 비밀번호를 입력해 주세요.");
+            CopierAbbr.CheckSmb(name, 32, host, share, user, pass);
             Save(client, name, new Dictionary<string, string> { { "type", "smb" }, { "host", host }, { "path", share },
                 { "user", user }, { "password", pass } }, oneTouch, log);
             return client.ModelName;
@@ -120,7 +111,6 @@ namespace PrinterSetup
         public static string RegisterSmb(string ip, string name, string host, string share, string user, string pass,
             Action<string> log, string adminPassword)
         {
-            CheckSmb(name, host, share, user);
             return Register(Connect(ip, adminPassword, "Administrator"), name, host, share, user, pass, log, false);
         }
 
@@ -154,7 +144,7 @@ namespace PrinterSetup
     {
         public static void Prepare(CanonAddressBook.Client client, string name, string host, string share, string user)
         {
-            CanonAddressBook.CheckSmb(name, host, share, user);
+            CopierAbbr.CheckSmb(name, 32, host, share, user, null);
             string form = CanonAddressBook.Form(client, "smb");
             string[] missing = CanonAddressBook.SmbFields.Where(f => !Regex.IsMatch(form, "name=[\"']?" + f + "[\"' >]")).ToArray();
             if (missing.Length > 0)

@@ -157,6 +157,16 @@ namespace PrinterSetup
                 throw new ArgumentException("주소록 이름은 1~" + max + "자로 입력해 주세요.");
         }
 
+        // SMB 수신인 값 (신도리코·캐논 공통). pass가 null이면 비밀번호는 아직 보지 않는다.
+        internal static void CheckSmb(string name, int nameMax, string host, string share, string user, string pass)
+        {
+            CheckName(name, nameMax);
+            if (!Regex.IsMatch(host ?? "", @"^[A-Za-z0-9_.-]{1,64}$") || !Regex.IsMatch(share ?? "", @"^[A-Za-z0-9_.$-]{1,40}$")
+                || !Regex.IsMatch(user ?? "", @"^[A-Za-z0-9_.-]{1,32}$"))
+                throw new ArgumentException("받을 PC·공유 이름·스캔 계정을 영문·숫자로 확인해 주세요.");
+            if (pass != null && pass.Length == 0) throw new ArgumentException("스캔 계정 비밀번호를 입력해 주세요.");
+        }
+
         internal static void CheckFtp(string name, int nameMax, string host, int port, string root, string user, string pass)
         {
             CheckName(name, nameMax);
@@ -212,10 +222,7 @@ namespace PrinterSetup
         public static string RegisterSmb(string copier, string name, string host, string share, string user, string pass,
             Action<string> log, bool favorite)
         {
-            CheckName(name, 24);
-            if (!Regex.IsMatch(host ?? "", @"^[A-Za-z0-9_.-]{1,64}$") || !Regex.IsMatch(share ?? "", @"^[A-Za-z0-9_.$-]{1,40}$")
-                || string.IsNullOrEmpty(user) || string.IsNullOrEmpty(pass))
-                throw new ArgumentException("받을 PC·공유 이름·스캔 계정과 비밀번호를 확인해 주세요.");
+            CheckSmb(name, 24, host, share, user, pass);
             return Save(copier, name, new Dictionary<string, string> { { "type", "smb" }, { "host", host }, { "path", share },
                 { "user", user }, { "password", pass } }, favorite, false, log);
         }

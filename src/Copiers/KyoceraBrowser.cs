@@ -65,7 +65,7 @@ namespace PrinterSetup
             _profile = Path.Combine(Path.GetTempPath(), "meltatra-browser-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(_profile);
             _spki = spki;
-            string args = "--remote-debugging-port=0 --user-data-dir=\"" + _profile + "\" --no-sandbox --disable-gpu --disable-quic"
+            string args = "--remote-debugging-port=0 --user-data-dir=\"" + _profile + "\" --disable-gpu --disable-quic"
                 + " --no-first-run --no-default-browser-check --disable-background-networking --disable-component-update"
                 + " --disable-sync --log-level=3 --window-size=1280,900" + (_visible ? "" : " --headless")
                 + (spki == null ? "" : " --ignore-certificate-errors-spki-list=" + spki) + " about:blank";

@@ -35,10 +35,6 @@ namespace PrinterSetup {
             if (c == null || c.Drivers == null) throw new InvalidDataException("드라이버 목록 형식을 확인하세요.");
             c.Packages = new Dictionary<string, PackageInfo>(c.Packages ?? new Dictionary<string, PackageInfo>(), StringComparer.OrdinalIgnoreCase);
             foreach (DriverEntry d in c.Drivers) {
-                // 패키지 이름은 캐시 폴더와 서버 packages/ 아래의 파일 이름으로 쓰인다.
-                if (d == null || string.IsNullOrWhiteSpace(d.Name) || string.IsNullOrWhiteSpace(d.Package) ||
-                    d.Package.IndexOfAny(new[] { '/', '\\', ':' }) >= 0 || d.Package.StartsWith("."))
-                    throw new InvalidDataException("드라이버 목록에 이름이나 패키지가 올바르지 않은 항목이 있어요.");
                 d.Brand = d.Brand ?? "";
                 d.InfPath = d.InfPath ?? "";
             }

@@ -55,14 +55,7 @@ namespace PrinterSetup
                 + "\r\n전체 경로: \\\\" + host + "\\" + share + "\r\n포트: 445\r\n사용자명: " + user + "\r\n암호: " + pass
                 + "\r\n\r\n※ 호스트에 PC 이름이 안 되면 IP 주소를 넣어 보세요.";
             Controls.Add(info);
-            Button web = Theme.Secondary("웹 열기", 20, 366, 100, 36);
-            web.Click += delegate
-            {
-                try { System.Diagnostics.Process.Start("http://" + copier + "/"); }
-                catch (Exception ex) { MessageBox.Show(this, "웹 화면을 열지 못했어요: " + ex.Message); }
-            };
-            Controls.Add(web);
-            Button copy = Theme.Secondary("입력값 복사", 128, 366, 108, 36);
+            Button copy = Theme.Secondary("입력값 복사", 20, 366, 108, 36);
             copy.Click += delegate { try { Clipboard.SetText(info.Text); } catch { } };
             Controls.Add(copy);
             Button ok = Theme.Primary("직접 등록 완료", 264, 366, 126, 36); ok.DialogResult = DialogResult.OK; Controls.Add(ok);
@@ -123,17 +116,7 @@ namespace PrinterSetup
             Text = "복합기 메일(SMTP) 설정 도우미"; Font = Theme.F(9.5f); BackColor = Color.White; ClientSize = new Size(520, 460);
             StartPosition = FormStartPosition.CenterParent; FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = MinimizeBox = false;
             Controls.Add(Theme.MakeLabel("복합기 웹 화면의 메일(SMTP) 설정에 아래 값을 넣어 주세요", 20, 16, Theme.F(11f, FontStyle.Bold), Theme.Text));
-            Controls.Add(Theme.MakeLabel("복합기 IP", 20, 57, Theme.F(9.5f), Theme.Text));
-            TextBox copier = new TextBox { Location = new Point(120, 52), Width = 260 }; Controls.Add(copier);
-            Button web = Theme.Secondary("웹 열기", 390, 50, 110, 30);
-            web.Click += delegate
-            {
-                IPAddress ip;
-                if (!IPAddress.TryParse(copier.Text.Trim(), out ip) || ip.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork) { MessageBox.Show(this, "복합기 IPv4 주소를 입력해 주세요."); return; }
-                try { System.Diagnostics.Process.Start("http://" + copier.Text.Trim() + "/"); } catch (Exception ex) { MessageBox.Show(this, ex.Message); }
-            };
-            Controls.Add(web);
-            TextBox info = new TextBox { Location = new Point(20, 94), Size = new Size(480, 300), Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Text = text };
+            TextBox info = new TextBox { Location = new Point(20, 52), Size = new Size(480, 342), Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Text = text };
             Controls.Add(info);
             Button copy = Theme.Secondary("입력값 복사", 20, 408, 108, 36);
             copy.Click += delegate { try { Clipboard.SetText(info.Text); } catch { } };

@@ -15,12 +15,13 @@ namespace PrinterSetup.Tests
     {
         const BindingFlags Any = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static;
 
-        // Runs the action while a timer answers each MessageBox with `answer` and hands the first other modal form to `dialog`;
-        // returns the message boxes' texts.
+        // Runs the action while a timer answers each MessageBox with `answer` and hands the first other modal form that the
+        // action opens to `dialog`; returns the message boxes' texts.
         public static List<string> Answering(Action action, Action<Form> dialog = null, DialogResult answer = DialogResult.OK)
         {
             List<string> messages = new List<string>();
             bool handed = false;
+            List<Form> before = Application.OpenForms.Cast<Form>().ToList();
             using (System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 50 })
             {
                 timer.Tick += delegate
@@ -33,7 +34,7 @@ namespace PrinterSetup.Tests
                             open.DialogResult = answer;
                             open.Close();
                         }
-                        else if (dialog != null && !handed) { handed = true; dialog(open); }
+                        else if (dialog != null && !handed && !before.Contains(open)) { handed = true; dialog(open); }
                     }
                 };
                 timer.Start();
@@ -83,6 +84,22 @@ namespace PrinterSetup.Tests
         public static object Call(object owner, string name, params object[] args)
         {
             return owner.GetType().GetMethod(name, Any).Invoke(owner, args);
+        }
+
+        // Sets one of Settings' values for a test; Dispose puts the old one back.
+        public static IDisposable Setting(string name, object value)
+        {
+            FieldInfo field = typeof(Settings).GetField(name);
+            object old = field.GetValue(null);
+            field.SetValue(null, value);
+            return new Undo(() => field.SetValue(null, old));
+        }
+
+        sealed class Undo : IDisposable
+        {
+            readonly Action undo;
+            public Undo(Action undo) { this.undo = undo; }
+            public void Dispose() { undo(); }
         }
     }
 
