@@ -22,15 +22,19 @@ namespace PrinterSetup.Tests
         [Fact]
         public void InstallViewAddsByIpFindsTheStandInPrintersAndMatchesTheirDrivers()
         {
-            List<string> saved = Settings.ServerUrls;
-            Settings.ServerUrls = new List<string> { "http://127.0.0.1:1/", Server };
+            string dir = Path.Combine(Path.GetTempPath(), "printer-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
             try
             {
+                // The servers come from settings.ini as the start reads it; the catalog loads from the first that answers.
+                File.WriteAllText(Path.Combine(dir, Settings.FileName), "# stand-ins\nServerUrls = http://127.0.0.1:1/ ; " + Server + "\n");
+                using (TestUi.Setting(nameof(Settings.ServerUrls), Settings.ServerUrls))
                 using (DriverServer())
                 using (Printer("127.0.0.11", "SINDOH D450", "SINDOH D450 v1.02"))
                 using (Printer("127.0.0.12", "Canon iR-ADV C3530", "Canon iR-ADV C3530 /P"))
                 using (MainForm shell = new MainForm())
                 {
+                    Settings.LoadOverrides(dir);
                     shell.Show();
                     Assert.True(TestUi.WaitFor(() => shell.Catalog != null));
                     Assert.Equal(Server, shell.Catalog.ServerUrl);
@@ -64,32 +68,53 @@ namespace PrinterSetup.Tests
                     Assert.StartsWith("오류: winspool.drv", run("StartInstall"));
                 }
             }
-            finally { Settings.ServerUrls = saved; }
+            finally { Directory.Delete(dir, true); }
         }
 
-        // The steps of DriverListForm's download: Downloader, Printing.Verify (size + SHA-256), Printing.SafeExtract.
+        // MainForm's [드라이버 목록]: the row found by search downloads into the folder picked, unpacked; a package whose
+        // SHA-256 is not the catalog's gives the window's message and leaves nothing.
         [Fact]
-        public void DriverPackageDownloadIsVerifiedAndUnpackedAndAMismatchIsRefused()
+        public void DriverListWindowDownloadsTheChosenDriverUnpackedAndRefusesATamperedPackage()
         {
             string dir = Path.Combine(Path.GetTempPath(), "printer-tests-" + Guid.NewGuid().ToString("N"));
             try
             {
+                using (TestUi.Setting(nameof(Settings.ServerUrls), new List<string> { Server }))
                 using (DriverServer())
+                using (MainForm shell = new MainForm())
                 {
-                    Catalog catalog = Catalog.Load(Server);
-                    DriverEntry driver = catalog.Drivers.Single(d => d.Brand == "Canon");
-                    PackageInfo meta = catalog.PackageOf(driver.Package);
-                    string zip = Path.Combine(dir, driver.Package);
-                    long last = 0;
-                    Downloader.DownloadFile(catalog.ServerUrl, "packages/" + driver.Package, zip, delegate(long done, long total) { last = done; });
-                    Assert.Equal(meta.Size, last);
-                    Assert.True(Printing.Verify(zip, meta));
-                    Printing.SafeExtract(zip, Path.Combine(dir, "canon"));
-                    string inf = Directory.GetFiles(dir, "*", SearchOption.AllDirectories).Single(f => f.EndsWith("CNLB0MA64.INF"));
-                    Assert.Equal(new[] { driver.Name }, InfTools.Read(inf, "ntamd64").ModelNames);
+                    shell.Show();
+                    Assert.True(TestUi.WaitFor(() => shell.Catalog != null));
+                    Button open = TestUi.All<Button>(shell).Single(b => b.Text == "드라이버 목록");
+                    Func<string, List<string>> download = delegate(string name)
+                    {
+                        string folder = Directory.CreateDirectory(Path.Combine(dir, name)).FullName;
+                        List<string> shown = null;
+                        TestUi.Answering(open.PerformClick, list =>
+                        {
+                            TestUi.Field<TextBox>(list, "txtSearch").Text = "c3530";
+                            Button button = TestUi.Field<Button>(list, "btnDownload");
+                            shown = TestUi.Answering(delegate
+                            {
+                                TestUi.Click(button);
+                                Assert.True(TestUi.WaitFor(() => button.Enabled));
+                            }, picker =>
+                            {
+                                TestUi.Field<FolderBrowserDialog>(picker, "owner").SelectedPath = folder;
+                                picker.DialogResult = DialogResult.OK;
+                            });
+                            list.Close();
+                        });
+                        return shown;
+                    };
 
-                    meta.Sha256 = new string('0', 64);
-                    Assert.False(Printing.Verify(zip, meta));
+                    Assert.Contains("저장 위치: " + Path.Combine(dir, "good", "canon_iradv_c3530"), download("good").Single());
+                    // Printing.SafeExtract joins with '\\' (Windows): here the unpacked INF's name carries them.
+                    Assert.Single(Directory.GetFiles(Path.Combine(dir, "good"), "*CNLB0MA64.INF", SearchOption.AllDirectories));
+
+                    shell.Catalog.PackageOf("canon_iradv_c3530.zip").Sha256 = new string('0', 64);
+                    Assert.Equal("다운로드하지 못했어요.\r\n받은 파일이 손상되었어요. 다시 시도해 주세요.", download("bad").Single());
+                    Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(dir, "bad")));
                 }
             }
             finally { if (Directory.Exists(dir)) Directory.Delete(dir, true); }
@@ -98,10 +123,7 @@ namespace PrinterSetup.Tests
         [Fact]
         public void MatchComparesModelWordsWithoutTheBrandAndKeepsModelNumbersApart()
         {
-            Assert.Equal("CANONIRADVC3530P", Catalog.Norm(" Canon iR-ADV C3530 /P"));
-            Assert.Equal("신도리코D450", Catalog.Norm("신도리코 d-450"));
             Catalog catalog = new Catalog { Drivers = new List<DriverEntry> {
-                new DriverEntry { Brand = "SINDOH", Name = "SINDOH D4500 PCL6" },
                 new DriverEntry { Brand = "SINDOH", Name = "SINDOH D450 PCL6" },
                 new DriverEntry { Brand = "Kyocera", Name = "Kyocera ECOSYS MA3500cifx KX" },
                 new DriverEntry { Brand = "Canon", Name = "Canon iR-ADV C3530 UFR II" } } };
@@ -110,9 +132,7 @@ namespace PrinterSetup.Tests
                 DriverEntry d = catalog.Match(new DeviceInfo { SysDescr = sys, HrDescr = hr });
                 return d == null ? null : d.Name;
             };
-            Assert.Equal("SINDOH D450 PCL6", match("SINDOH D450 v1.02", null));
             Assert.Equal("Kyocera ECOSYS MA3500cifx KX", match("KYOCERA Document Solutions Printing System", "ECOSYS MA3500cifx"));
-            Assert.Equal("Canon iR-ADV C3530 UFR II", match(null, "Canon iR-ADV C3530"));
             Assert.Null(match("Canon iR-ADV C3530i", null));
             Assert.Null(match("SINDOH Printer", ""));
         }

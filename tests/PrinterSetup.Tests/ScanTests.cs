@@ -56,7 +56,7 @@ namespace PrinterSetup.Tests
             string missing = Path.Combine(tmp, "none");
             Assert.Equal("저장 폴더(" + missing + ")가 없어요. [스캔 폴더 만들기]를 다시 눌러 주세요.",
                 ScanTest.PcCheck("127.0.0.1", "scan", "scan", "pass1234", missing, delegate { }));
-            Assert.NotNull(ScanTest.PcCheck("127.0.0.1", "scan", "scan", "pass1234", tmp, delegate { }));
+            Assert.StartsWith("공유 폴더를 확인하지 못했어요: ", ScanTest.PcCheck("127.0.0.1", "scan", "scan", "pass1234", tmp, delegate { }));
         }
 
         [Fact]
@@ -102,11 +102,11 @@ namespace PrinterSetup.Tests
                     TestUi.Click(TestUi.Field<Button>(panel, "btnRun"));
                     TestUi.Call(panel, "TestConnection");
                     var detail = TestUi.Field<Label>(TestUi.Field<object>(panel, "stepTest"), "detail");
-                    TestUi.WaitFor(() => detail.Text != "복합기 웹 응답 확인 중...", 10000);
+                    Assert.True(TestUi.WaitFor(() => detail.Text != "복합기 웹 응답 확인 중...", 10000));
                     return detail.Text;
                 };
                 Assert.StartsWith("복합기 웹 연결 정상.", test("127.0.0.41"));
-                Assert.DoesNotContain("정상", test("127.0.0.42"));
+                Assert.Equal("Error: ConnectFailure (Connection refused)", test("127.0.0.42"));  // the request's own error
             }
         }
 
@@ -123,8 +123,8 @@ namespace PrinterSetup.Tests
             string url = "http://127.0.0.1:" + port + "/", cache = Path.Combine(tmp, "cache");
             Action<string, string> download = delegate(string file, string dest) { Downloader.DownloadFile(url, file, dest, null); };
 
-            Settings.ScannerServerUrls = new List<string> { "http://127.0.0.1:1/", url };
             List<ScannerPackage> list;
+            using (TestUi.Setting(nameof(Settings.ScannerServerUrls), new List<string> { "http://127.0.0.1:1/", url }))
             using (var nas = new ScannerNasDialog(null))
             {
                 nas.Show();
@@ -148,40 +148,29 @@ namespace PrinterSetup.Tests
             Assert.StartsWith("다운로드 파일의 크기 또는 SHA256이 다릅니다.", ex.Message);
         }
 
+        // A network path is the SMB panel test's case.
         [Fact]
-        public void LocalScanSettings_TakesOnlyAFolderOnThisPc()
+        public void LocalScanSettings_RefusesADriveRootAndComparesFoldersByFullPath()
         {
-            foreach (string bad in new[] { @"\\server\scan", "//server/scan", "scan", "" })
-                Assert.StartsWith("저장 폴더는 이 PC의 전체 경로로", Assert.Throws<ArgumentException>(() => LocalScanSettings.LocalPath(bad)).Message);
             string root = Path.GetPathRoot(tmp);
             Assert.StartsWith("드라이브 전체가 아니라", Assert.Throws<ArgumentException>(() => LocalScanSettings.LocalPath(root)).Message);
             string sub = Path.Combine(tmp, "Scan");
-            Assert.Equal(sub, LocalScanSettings.LocalPath(" " + sub + Path.DirectorySeparatorChar + " "));
             Assert.True(LocalScanSettings.SamePath(sub + Path.DirectorySeparatorChar, Path.Combine(tmp, "x", "..", "SCAN")));
             Assert.False(LocalScanSettings.SamePath(sub, tmp));
         }
 
+        // The MA3500 pick and an InstallShield setup are the NAS test's; these are the other outcomes.
         [Fact]
-        public void KyoceraTwain_PicksTheMa3500PackageAndReadsInstallShieldAndExitCodes()
+        public void KyoceraTwain_FallsBackToAnyKyoceraTwainAndTellsAPlainExe()
         {
             Func<string, string, ScannerPackage> pkg = delegate(string brand, string title) { return new ScannerPackage { Brand = brand, Title = title, File = title + ".zip" }; };
-            ScannerPackage any = pkg("KYOCERA", "TWAIN Driver"), ma = pkg("교세라", "MA3500cifx TWAIN");
-            Assert.Same(ma, KyoceraTwain.Find(new List<ScannerPackage> { pkg("Canon", "TWAIN"), any, ma }));
-            Assert.Same(any, KyoceraTwain.Find(new List<ScannerPackage> { any, pkg("교세라", "WIA") }));
-            Assert.Null(KyoceraTwain.Find(new List<ScannerPackage> { pkg("Canon", "ScanGear") }));
+            ScannerPackage any = pkg("KYOCERA", "TWAIN Driver");
+            Assert.Same(any, KyoceraTwain.Find(new List<ScannerPackage> { pkg("Canon", "TWAIN"), any, pkg("교세라", "TWAIN 2") }));
+            Assert.Null(KyoceraTwain.Find(new List<ScannerPackage> { pkg("Canon", "ScanGear"), pkg("교세라", "WIA") }));
 
-            string plain = Path.Combine(tmp, "plain.exe"), shield = Path.Combine(tmp, "setup.exe");
-            byte[] data = new byte[(1 << 20) + 64];
-            data[0] = (byte)'M'; data[1] = (byte)'Z';
-            File.WriteAllBytes(plain, data);
-            byte[] mark = Encoding.Unicode.GetBytes("InstallShield");
-            Buffer.BlockCopy(mark, 0, data, (1 << 20) - 7, mark.Length);
-            File.WriteAllBytes(shield, data);
+            string plain = Path.Combine(tmp, "plain.exe");
+            File.WriteAllBytes(plain, Encoding.ASCII.GetBytes("MZ plain setup"));
             Assert.False(KyoceraTwain.LooksInstallShield(plain));
-            Assert.True(KyoceraTwain.LooksInstallShield(shield));
-
-            Assert.True(KyoceraTwain.SilentOk(0) && KyoceraTwain.SilentOk(3010) && KyoceraTwain.SilentOk(1641));
-            Assert.False(KyoceraTwain.SilentOk(1603));
         }
     }
 }

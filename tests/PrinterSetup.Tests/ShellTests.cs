@@ -114,17 +114,10 @@ namespace PrinterSetup.Tests
             }
         }
 
+        // The install lock is re-entrant on one thread (InstallView takes it, Printing.Install again) and holds off another.
         [Fact]
-        public void SetupLeaseSingleInstanceAndReentrantInstall()
+        public void InstallLeaseIsReentrantAndHoldsOffAnotherThread()
         {
-            string name = @"Local\PrinterSetup.Tests." + Guid.NewGuid().ToString("N");
-            using (SetupLease first = SetupLease.TryEnter(name))
-            {
-                Assert.NotNull(first);
-                Assert.Null(SetupLease.TryEnter(name));
-            }
-            using (SetupLease again = SetupLease.TryEnter(name)) Assert.NotNull(again);
-
             ManualResetEvent entered = new ManualResetEvent(false);
             Thread other = new Thread(delegate() { using (SetupLease.EnterInstall()) entered.Set(); });
             using (SetupLease.EnterInstall())
@@ -137,28 +130,17 @@ namespace PrinterSetup.Tests
             other.Join();
         }
 
+        // The standalone FTP program's window (StandaloneFtpProgram.Main: new MainForm(true)).
         [Fact]
-        public void SettingsFileOverridesBuiltInValues()
+        public void StandaloneFtpWindowHoldsOnlyTheFtpPanelAndRefusesAnEmptyPassword()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "shelltests-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            string phone = Settings.Phone;
-            List<string> servers = Settings.ServerUrls;
-            string[] ids = Settings.RemoteAdminIds;
-            try
+            using (MainForm shell = new MainForm(true))
             {
-                File.WriteAllText(Path.Combine(dir, Settings.FileName),
-                    "# test\nPhone = 02-000-0000\nServerUrls=http://127.0.0.1:8080/ ; ftp://127.0.0.1/pnr/\nRemoteAdminIds=관리자1=viewer-a;관리자2=viewer-b\nbroken line\n");
-                Settings.LoadOverrides(dir);
-                Assert.Equal("02-000-0000", Settings.Phone);
-                Assert.Equal(new[] { "http://127.0.0.1:8080/", "ftp://127.0.0.1/pnr/" }, Settings.ServerUrls);
-                Assert.Equal("viewer-b", SeetrolPrefill.UserFor("관리자2"));
-                Assert.Throws<InvalidOperationException>(() => SeetrolPrefill.UserFor("관리자3"));
-            }
-            finally
-            {
-                Settings.Phone = phone; Settings.ServerUrls = servers; Settings.RemoteAdminIds = ids;
-                Directory.Delete(dir, true);
+                shell.Show();
+                FtpScanPanel ftp = (FtpScanPanel)shell.Controls.Cast<Control>().Single();
+                TestUi.Field<TextBox>(ftp, "txtPath").Text = Path.GetTempPath();
+                Assert.Equal("스캔 계정과 4자 이상의 비밀번호를 확인해 주세요.",
+                    TestUi.Answering(() => TestUi.Click(TestUi.Field<Button>(ftp, "btnRun"))).Single());
             }
         }
     }

@@ -13,15 +13,16 @@ namespace PrinterSetup.Tests
         [Fact]
         public void RemoteHelpAndPrinterManagementSayTheVendorProgramIsMissing()
         {
-            Settings.RemoteAdminIds = new[] { "관리자1=viewer-a" };
-            List<string> messages = TestUi.Answering(delegate
-            {
-                using (Button anchor = new Button())
+            List<string> messages;
+            using (TestUi.Setting(nameof(Settings.RemoteAdminIds), new[] { "관리자1=viewer-a" }))
+                messages = TestUi.Answering(delegate
                 {
-                    RemoteAdminHelp.Menu(anchor).Items[0].PerformClick();
-                    PrinterManagementInstaller.Open(null);
-                }
-            });
+                    using (Button anchor = new Button())
+                    {
+                        RemoteAdminHelp.Menu(anchor).Items[0].PerformClick();
+                        PrinterManagementInstaller.Open(null);
+                    }
+                });
             Assert.Equal(new[] { "원격 관리자 로그인 프로그램을 열지 못했어요.\r\n원격 관리자 로그인 프로그램을 찾지 못했어요.",
                 "설치 프로그램을 열지 못했어요.\r\n프린터 관리 설치 파일을 찾지 못했어요." }, messages);
         }
@@ -62,7 +63,7 @@ namespace PrinterSetup.Tests
         [Fact]
         public void NasSourceZipsAreListedBySearchAndDownloadWhole()
         {
-            Settings.ServerUrls = new List<string> { "http://127.0.0.1:1/", "ftp://127.0.0.2/server/" };
+            using (TestUi.Setting(nameof(Settings.ServerUrls), new List<string> { "http://127.0.0.1:1/", "ftp://127.0.0.2/server/" }))
             using (new StandIn("127.0.0.2", 21, "-m pyftpdlib -i 127.0.0.2 -p 21 -d stubs"))
             using (SourceZipForm form = new SourceZipForm())
             {
