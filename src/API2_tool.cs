@@ -42,9 +42,15 @@ namespace PrinterSetup {
             if (code != 0) throw new Exception("FTP 서버 설정을 확인하지 못했어요: " + output.Trim());
             return output.Trim();
         }
+        // appcmd는 사이트가 없으면 0이 아닌 코드로 끝납니다. 그때는 ""
+        static string SiteId() {
+            if (!File.Exists(AppCmd)) throw new Exception("FTP 서버가 아직 설치되지 않았어요.");
+            string id;
+            return ScanCommon.Run(AppCmd, "list site \"MELTATRAScan\" /text:id", out id) == 0 ? id.Trim() : "";
+        }
         public static string Status() {
             if (!File.Exists(AppCmd)) return "FTP 서버: 설치 전";
-            string id = Execute("list site \"MELTATRAScan\" /text:id");
+            string id = SiteId();
             if (id.Length == 0) return "FTP 서버: 설정 전";
             int state = FtpOperation(null); // 3=Stopped, 1=Started
             if (state == 3) return "FTP 서버: 중지됨";
@@ -73,7 +79,7 @@ namespace PrinterSetup {
         }
         public static void Start() { WithLock<object>(delegate { StartCore(); return null; }); }
         static void StartCore() {
-            if (Execute("list site \"MELTATRAScan\" /text:id").Length == 0) throw new Exception("먼저 스캔 폴더를 만들어 주세요.");
+            if (SiteId().Length == 0) throw new Exception("먼저 스캔 폴더를 만들어 주세요.");
             using (ServiceController svc = new ServiceController("ftpsvc")) {
                 if (svc.Status == ServiceControllerStatus.StopPending)
                     svc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(20));
@@ -85,13 +91,13 @@ namespace PrinterSetup {
         }
         public static void Stop() { WithLock<object>(delegate { StopCore(); return null; }); }
         static void StopCore() {
-            if (Execute("list site \"MELTATRAScan\" /text:id").Length == 0) throw new Exception("MELTATRA FTP 서버가 없어요.");
+            if (SiteId().Length == 0) throw new Exception("MELTATRA FTP 서버가 없어요.");
             Execute("set site \"MELTATRAScan\" /ftpServer.serverAutoStart:false");
             if (FtpOperation(null) != 3) FtpOperation("Stop");
         }
         public static string History() {
             int site;
-            if (!int.TryParse(Execute("list site \"MELTATRAScan\" /text:id"), out site))
+            if (!int.TryParse(SiteId(), out site))
                 throw new Exception("MELTATRA FTP 서버가 없어요.");
             string dir = IOPath.Combine(LogDirectory, "FTPSVC" + site);
             List<FtpReceipt> receipts = new List<FtpReceipt>();

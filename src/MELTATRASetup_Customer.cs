@@ -396,7 +396,7 @@ namespace PrinterSetup
         private readonly Label status;
         private readonly Button save;
         private List<ScannerPackage> packages = new List<ScannerPackage>();
-        private Dictionary<string, List<string>> candidates = new Dictionary<string, List<string>>();
+        private Dictionary<string, List<string>> candidates = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
         private ScannerPackage current;
         private bool loading, busy;
 

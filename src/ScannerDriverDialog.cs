@@ -64,7 +64,7 @@ namespace PrinterSetup {
   void StartInstaller(){
    ProcessStartInfo info;try{info=ScannerInstaller.StartInfo(path.Text);}catch(Exception ex){MessageBox.Show(this,ex.Message);return;}
    if(MessageBox.Show(this,"해당 복합기 모델의 스캐너 설치 파일이 맞나요?\r\n\r\n"+Path.GetFileName(path.Text)+"\r\n\r\n제조사 설치 화면에서 진행합니다.","설치 파일 확인",MessageBoxButtons.YesNo,MessageBoxIcon.Question)!=DialogResult.Yes)return;
-   SetBusy(true);status.Text="제조사 설치 화면에서 진행해 주세요.";
+   SetBusy(true);status.Text="제조사 설치 화면에서 진행해 주세요.";var chosen=Path.GetFileName(path.Text);
    new Thread(delegate(){
     string result;
     try{
@@ -77,7 +77,7 @@ namespace PrinterSetup {
       }
      }
     }catch(Exception ex){result="설치 시작/확인 실패: "+ex.Message;}
-    if(shell!=null)shell.Logger.Write("스캐너 설치: "+Path.GetFileName(info.FileName)+" / "+result);UpdateUi(delegate(){SetBusy(false);status.Text=result;});
+    if(shell!=null)shell.Logger.Write("스캐너 설치: "+chosen+" / "+result);UpdateUi(delegate(){SetBusy(false);status.Text=result;});
    }){IsBackground=true}.Start();
   }
   void StartMa3500Twain(){

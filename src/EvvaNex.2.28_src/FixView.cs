@@ -22,6 +22,7 @@ namespace PrinterSetup
         private TextBox             search;
         private List<PrinterRow>    allRows = new List<PrinterRow>();
         private bool                _busy;
+        public bool                 Resetting;   // 스풀러 재시작 중에는 창을 닫지 않습니다
 
         public FixView(MainForm shell)
         {
@@ -51,7 +52,7 @@ namespace PrinterSetup
             btnRefresh = Btn(card, "새로고침",    ref rx, 86);
             btnRefresh.Click += (s, e) => RefreshList();
             btnCheck.Click   += (s, e) => CheckConnection();
-            btnTest.Click    += (s, e) => WithSelected(r => { Printing.PrintTestPage(r.Name);
+            btnTest.Click    += (s, e) => WithSelected(r => { if (r.Name.IndexOf('"') >= 0) { MessageBox.Show(this, "프린터 이름을 확인하세요.", "안내"); return; } Printing.PrintTestPage(r.Name);
                 MessageBox.Show(this, "'" + r.Name + "' 로 테스트 페이지를 보냈어요.", "안내"); });
             btnDefault.Click += (s, e) => WithSelected(r =>
             {
@@ -179,7 +180,7 @@ namespace PrinterSetup
                             bool off   = mo["WorkOffline"] != null && (bool)mo["WorkOffline"];
                             int status = mo["PrinterStatus"] != null ? Convert.ToInt32(mo["PrinterStatus"]) : 0;
                             r.State    = off ? "오프라인" : (status == 7 ? "오프라인"
-                                         : (status == 4 ? "인쇄 중" : (status == 1 || status == 2 ? "확인 필요" : "준비")));
+                                         : (status == 4 ? "인쇄 중" : (status == 1 || status == 2 || status == 6 ? "확인 필요" : "준비")));
                             rows.Add(r);
                         }
                     rows.Sort((a, b) => string.Compare(a.Name, b.Name, StringComparison.CurrentCulture));
@@ -283,7 +284,7 @@ namespace PrinterSetup
             if (MessageBox.Show(this,
                     "대기 중인 인쇄 작업이 모두 지워지고 인쇄 서비스가 다시 시작돼요.\r\n계속할까요?",
                     "확인", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
-            SetBusy(true);
+            SetBusy(true); Resetting = true;
             lblInfo.Text = "인쇄 서비스를 다시 시작하는 중...";
 
             new Thread(() =>
@@ -319,7 +320,7 @@ namespace PrinterSetup
                 }
                 _shell.UI(() =>
                 {
-                    SetBusy(false);
+                    Resetting = false; SetBusy(false);
                     MessageBox.Show(this, result, "인쇄 서비스");
                     RefreshList();
                 });

@@ -34,7 +34,7 @@ namespace PrinterSetup
             lv=new ListView(); lv.View=View.Details; lv.FullRowSelect=true; lv.HideSelection=false; lv.MultiSelect=false;
             lv.Location=new Point(14,48); lv.Size=new Size(732,452); lv.Anchor=AnchorStyles.Top|AnchorStyles.Bottom|AnchorStyles.Left|AnchorStyles.Right;
             lv.Columns.Add("브랜드",100); lv.Columns.Add("드라이버 이름",400); lv.Columns.Add("패키지",210);
-            lv.DoubleClick+=delegate{ if(pickMode)Accept(); else Download(); }; Controls.Add(lv);
+            lv.DoubleClick+=delegate{ if(pickMode)Accept(); else if(btnDownload.Enabled)Download(); }; Controls.Add(lv);
             btnOk=new Button(); btnOk.Text=pickMode?"이 드라이버 사용":"닫기"; btnOk.Size=new Size(160,36);
             btnOk.Location=new Point(586,512); btnOk.Anchor=AnchorStyles.Bottom|AnchorStyles.Right;
             btnOk.Click+=delegate{ if(pickMode)Accept(); else Close(); }; Controls.Add(btnOk);
@@ -101,7 +101,7 @@ namespace PrinterSetup
             }
 
             string fileName=Path.GetFileNameWithoutExtension(d.Package);
-            string zip=Path.Combine(outDir,d.Package);
+            string zip=Path.Combine(outDir,Path.GetFileName(d.Package));
             string dir=Path.Combine(outDir,fileName);
             if(Directory.Exists(dir))dir=dir+"_"+DateTime.Now.ToString("yyyyMMdd_HHmmss");
 

@@ -191,7 +191,7 @@ namespace PrinterSetup
                     if (error == null)
                     {
                         _path = path; _user = user; _pass = pass; _port = port; _root = root; _host = host;
-                        txtRoot.Text = root;
+                        txtPath.Text = path; txtPort.Text = port.ToString(); txtRoot.Text = root;
                         stepFolder.Set(2, "기존 FTP 로그인·선택한 저장 위치 확인 정상");
                     }
                     else

@@ -117,7 +117,7 @@ namespace PrinterSetup
         // 드라이버 패키지를 준비합니다. SHA-256으로 받은 파일을 확인하고 압축을 풉니다.
         string PreparePackage(DriverEntry d, Action<string> status)
         {
-            string zip = Path.Combine(_cacheDir, d.Package);
+            string zip = Path.Combine(_cacheDir, Path.GetFileName(d.Package));
             string dir = Path.Combine(_cacheDir, Path.GetFileNameWithoutExtension(d.Package));
             PackageInfo meta = _catalog.PackageOf(d.Package);
             string marker = Path.Combine(dir, ".pnr_ok");
@@ -151,7 +151,8 @@ namespace PrinterSetup
                 File.WriteAllText(marker, markHash);
             }
 
-            string inf = d.InfPath.Length > 0 ? Path.Combine(dir, d.InfPath.Replace('/', '\\')) : "";
+            string inf = d.InfPath.Length > 0 ? Path.GetFullPath(Path.Combine(dir, d.InfPath.Replace('/', '\\'))) : "";
+            if (!inf.StartsWith(Path.GetFullPath(dir).TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase)) inf = "";
             if (inf.Length == 0 || !File.Exists(inf))
             {
                 // 지정한 INF가 없으면 모델명으로 INF를 찾습니다

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text.RegularExpressions;
 using Microsoft.Win32;
 
 namespace PrinterSetup
@@ -112,7 +113,7 @@ namespace PrinterSetup
             try
             {
                 ScanCommon.Run(net, "use " + unc + " /delete /y", out o);
-                if (ScanCommon.Run(net, "use " + unc + " \"" + pass + "\" /user:" + Environment.MachineName + "\\" + user
+                if (ScanCommon.Run(net, "use " + unc + " \"" + Regex.Replace(Regex.Replace(pass, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") + "\" /user:" + Environment.MachineName + "\\" + user
                         + " /persistent:no", out o) != 0)
                     return "스캔 계정으로 공유 폴더에 로그인하지 못했어요: " + o.Trim();
                 File.WriteAllText(Path.Combine(unc, name), "MELTATRA SMB check");

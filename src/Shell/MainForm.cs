@@ -170,6 +170,7 @@ namespace PrinterSetup
             get
             {
                 if (_install != null && _install.Busy) return true;
+                if (_fix != null && _fix.Resetting) return true;
                 foreach (ScanPanelBase p in _panels) if (p.IsWorking) return true;
                 return _scanDriver != null && _scanDriver.IsWorking;
             }

@@ -47,7 +47,7 @@ namespace PrinterSetup
                     case "BrowserPath": BrowserPath = value; break;
                     case "RemoteAdminIds": RemoteAdminIds = List(value); break;
                     case "HeroKicker": HeroKicker = value; break;
-                    case "HeroTitle": HeroTitle = value; break;
+                    case "HeroTitle": HeroTitle = value.Length > 0 ? value + " " : value; break;
                     case "HeroTitleBlue": HeroTitleBlue = value; break;
                     case "HeroSub": HeroSub = value; break;
                     case "HeroBadges": HeroBadges = List(value); break;

@@ -265,6 +265,7 @@ namespace PrinterSetup
                     else
                         stepAbbr.Set(STEP_NONE, "[복합기 주소록에 등록]을 눌러 주세요.", null);
                     stepTest.Set(STEP_NONE, "[연결 테스트]로 스캔이 되는지 확인할 수 있어요.", null);
+                    if (r.Notes.Count > 0) MessageBox.Show(this, string.Join("\r\n", r.Notes.ToArray()), "스캔 폴더 안내");
                 }
                 else
                     stepFolder.Set(STEP_WARN, Brief(err) + "\r\n계속 안 되면 고객센터 " + Settings.Phone, null);

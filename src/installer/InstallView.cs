@@ -334,7 +334,7 @@ namespace PrinterSetup {
         }
 
         void AddByIp() {
-            string ip = txtRange.Text.Trim();
+            string ip = System.Text.RegularExpressions.Regex.Replace(txtRange.Text.Trim(), @"(?<=^|\.)0+(?=\d+(?:\.|$))", "");
             IPAddress parsed;
             if (!IPAddress.TryParse(ip, out parsed) || ip.Split('.').Length != 4) {
                 MessageBox.Show(this, "검색 대역 칸에 복합기 IP 전체를 입력한 뒤 눌러 주세요.\r\n(예: 192.168.0.53)", "안내"); return;
@@ -371,8 +371,8 @@ namespace PrinterSetup {
                 string who = s.Device.ModelText + " (" + s.Device.Ip + ")";
                 if (j.Driver == null) { Reveal(s); MessageBox.Show(this, who + "\r\n드라이버를 먼저 골라 주세요.", "안내"); return; }
                 if (j.Options.Count == 0) { Reveal(s); MessageBox.Show(this, who + "\r\n인쇄 프리셋을 하나 이상 골라 주세요.", "안내"); return; }
-                if (j.BaseName.Length == 0 || j.BaseName.IndexOfAny(new char[] { '\\', ',', '!' }) >= 0) {
-                    Reveal(s); MessageBox.Show(this, who + "\r\n프린터 이름을 확인해 주세요. (\\ , ! 는 쓸 수 없어요)", "안내"); return;
+                if (j.BaseName.Length == 0 || j.BaseName.IndexOfAny(new char[] { '\\', ',', '!', '"' }) >= 0) {
+                    Reveal(s); MessageBox.Show(this, who + "\r\n프린터 이름을 확인해 주세요. (\\ , ! \" 는 쓸 수 없어요)", "안내"); return;
                 }
                 foreach (PrintOption po in j.Options) {
                     string nm = j.NameFor(po);
@@ -424,12 +424,12 @@ namespace PrinterSetup {
                     Color finalColor = !done ? Theme.Bad : softWarn ? Theme.Warn : Theme.Ok;
                     _shell.UI(delegate { SetStatus(s, finalText, finalColor); s.Item.ToolTipText = last; if (done) s.Item.Checked = false; });
                 }
-                if (lastDefault != null) printing.SetDefault(lastDefault);
+                string defaultText = lastDefault == null ? "" : printing.SetDefault(lastDefault) ? " · 기본 프린터: " + lastDefault : " · 기본 프린터 설정 실패: " + lastDefault;
                 if (testPage) foreach (string nm in installedNames) Printing.PrintTestPage(nm);
 
                 int fail = jobs.Count - ok;
                 string summary = "프린터 " + installedNames.Count + "개 설치 완료" + (fail > 0 ? " · 실패 " + fail + "대" : "") +
-                                 (lastDefault != null ? " · 기본 프린터: " + lastDefault : "");
+                                 defaultText;
                 Status(summary, fail > 0 ? Theme.Bad : (warned > 0 ? Theme.Warn : Theme.Ok));
                 _shell.UI(delegate {
                     string msg = summary.Replace(" · ", "\r\n");

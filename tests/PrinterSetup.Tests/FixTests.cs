@@ -21,12 +21,16 @@ namespace PrinterSetup.Tests
                 Label info = TestUi.Field<Label>(fix, "lblInfo");
                 Assert.True(TestUi.WaitFor(() => info.Text.StartsWith("목록을 읽지 못했어요: ")), info.Text);  // WMI is Windows'
 
+                // The window does not close while the spooler restarts.
                 List<string> reset = TestUi.Answering(delegate
                 {
                     TestUi.Click(TestUi.Field<Button>(fix, "btnSpool"));
+                    shell.Close();
                     TestUi.WaitFor(() => TestUi.Field<Button>(fix, "btnSpool").Enabled && !info.Text.StartsWith("인쇄 서비스를"));
                 }, null, DialogResult.Yes);
-                Assert.StartsWith("다시 시작하지 못했어요: ", reset[1]);
+                Assert.Equal("작업이 진행 중이에요. 끝난 뒤에 닫아 주세요.", reset[1]);
+                Assert.StartsWith("다시 시작하지 못했어요: ", reset[2]);
+                Assert.False(shell.IsDisposed);
                 Assert.True(TestUi.WaitFor(() => TestUi.Field<Button>(fix, "btnRefresh").Enabled));
 
                 object row = Activator.CreateInstance(typeof(FixView).GetNestedType("PrinterRow", System.Reflection.BindingFlags.NonPublic));
@@ -43,6 +47,12 @@ namespace PrinterSetup.Tests
                 Assert.Contains("인쇄 포트(9100): ✔ 정상", check);
                 Assert.Contains("복합기 모델: SINDOH D450", check);
                 Assert.Contains("연결은 정상이에요.", check);
+
+                // A '"' in the name would break the test page's command line.
+                row.GetType().GetField("Name").SetValue(row, "SINDOH \"D450\"");
+                TestUi.Call(fix, "RenderRows");
+                TestUi.Field<ListView>(fix, "lv").Items[0].Selected = true;
+                Assert.Equal("프린터 이름을 확인하세요.", TestUi.Answering(() => TestUi.Click(TestUi.Field<Button>(fix, "btnTest"))).Single());
             }
         }
     }

@@ -27,8 +27,9 @@ namespace PrinterSetup.Tests
             try
             {
                 // The servers come from settings.ini as the start reads it; the catalog loads from the first that answers.
-                File.WriteAllText(Path.Combine(dir, Settings.FileName), "# stand-ins\nServerUrls = http://127.0.0.1:1/ ; " + Server + "\n");
+                File.WriteAllText(Path.Combine(dir, Settings.FileName), "# stand-ins\nServerUrls = http://127.0.0.1:1/ ; " + Server + "\nHeroTitle = 프린터 설치를 \n");
                 using (TestUi.Setting(nameof(Settings.ServerUrls), Settings.ServerUrls))
+                using (TestUi.Setting(nameof(Settings.HeroTitle), Settings.HeroTitle))
                 using (DriverServer())
                 using (Printer("127.0.0.11", "SINDOH D450", "SINDOH D450 v1.02"))
                 using (Printer("127.0.0.12", "Canon iR-ADV C3530", "Canon iR-ADV C3530 /P"))
@@ -38,6 +39,7 @@ namespace PrinterSetup.Tests
                     shell.Show();
                     Assert.True(TestUi.WaitFor(() => shell.Catalog != null));
                     Assert.Equal(Server, shell.Catalog.ServerUrl);
+                    Assert.Equal("프린터 설치를 ", Settings.HeroTitle);  // the home banner draws HeroTitleBlue right after it
                     InstallView view = shell.Install;
                     TextBox range = TestUi.Field<TextBox>(view, "txtRange");
                     Label status = TestUi.Field<Label>(view, "lblStatus");
@@ -48,7 +50,7 @@ namespace PrinterSetup.Tests
                         return status.Text;
                     };
 
-                    range.Text = "127.0.0.11";
+                    range.Text = "127.0.0.011";  // as a copier's panel shows it: decimal, not octal
                     Assert.Equal("127.0.0.11 추가: SINDOH D450", run("AddByIp"));
                     range.Text = "127.0.0.13";
                     Assert.Equal("127.0.0.13 에서 모델 정보를 받지 못했어요. 드라이버를 직접 골라 주세요.", run("AddByIp"));
@@ -66,6 +68,12 @@ namespace PrinterSetup.Tests
                     // [설치하기] reaches the Windows print spooler, which is not here: the view's own error status.
                     foreach (ListViewItem i in TestUi.Field<ListView>(view, "lv").Items) i.Checked = i.Index == 0;
                     Assert.StartsWith("오류: winspool.drv", run("StartInstall"));
+
+                    // A '"' in the printer name would break the test page's command line: refused with the other characters.
+                    TestUi.Call(view, "ShowDetail", TestUi.Field<ListView>(view, "lv").Items[0].Tag);  // as selecting the row
+                    TestUi.Field<TextBox>(view, "dName").Text = "사무실 \"2층\"";
+                    Assert.EndsWith("프린터 이름을 확인해 주세요. (\\ , ! \" 는 쓸 수 없어요)",
+                        TestUi.Answering(() => TestUi.Call(view, "StartInstall")).Single());
                 }
             }
             finally { Directory.Delete(dir, true); }

@@ -59,15 +59,31 @@ namespace PrinterSetup.Tests
             Assert.StartsWith("공유 폴더를 확인하지 못했어요: ", ScanTest.PcCheck("127.0.0.1", "scan", "scan", "pass1234", tmp, delegate { }));
         }
 
+        // FtpConnectionTest on pyftpdlib, then as the FTP panel's [기존 FTP 연결 확인] runs it on this PC's first address:
+        // a folder typed with a trailing separator and a port with a leading zero pass and open the next steps.
         [Fact]
-        public void FtpConnectionTest_WritesIntoTheFolderAndReportsAWrongPassword()
+        public void FtpConnectionTest_WritesIntoTheFolderReportsAWrongPasswordAndOpensThePanelsNextSteps()
         {
             int port = StandIn.FreePort();
-            Stand("127.0.0.1", port, "-m pyftpdlib -i 127.0.0.1 -p " + port + " -w -d " + tmp + " -u scan -P pass1234");
+            Stand("127.0.0.1", port, "-m pyftpdlib -i 0.0.0.0 -p " + port + " -w -d " + tmp + " -u scan -P pass1234");
             Assert.Null(FtpConnectionTest.Check("127.0.0.1", port, tmp, "scan", "pass1234", "/"));
             Assert.Empty(Directory.GetFiles(tmp));
             Assert.Equal("FTP 로그인 실패. 스캔 계정·비밀번호를 확인해 주세요.",
                 FtpConnectionTest.Check("127.0.0.1", port, tmp, "scan", "wrong", "/"));
+            using (var shell = new MainForm())
+            {
+                IntPtr handle = shell.Handle;
+                var ftp = new FtpScanPanel(shell);
+                TestUi.Field<ComboBox>(ftp, "cboServer").SelectedIndex = 1;
+                TestUi.Field<TextBox>(ftp, "txtPath").Text = tmp + Path.DirectorySeparatorChar;
+                TestUi.Field<TextBox>(ftp, "txtPass").Text = "pass1234";
+                TestUi.Field<TextBox>(ftp, "txtPort").Text = "0" + port;
+                TestUi.Call(ftp, "CheckExisting");
+                var detail = TestUi.Field<Label>(TestUi.Field<object>(ftp, "stepFolder"), "detail");
+                Assert.True(TestUi.WaitFor(() => TestUi.Field<TextBox>(ftp, "txtPath").Enabled));
+                Assert.Equal("기존 FTP 로그인·선택한 저장 위치 확인 정상", detail.Text);
+                Assert.True(TestUi.Field<Button>(ftp, "btnTest").Enabled);
+            }
         }
 
         [Fact]
@@ -107,6 +123,22 @@ namespace PrinterSetup.Tests
                 };
                 Assert.StartsWith("복합기 웹 연결 정상.", test("127.0.0.41"));
                 Assert.Equal("Error: ConnectFailure (Connection refused)", test("127.0.0.42"));  // the request's own error
+
+                // [박스 유틸리티 설치·실행] (here: not on the server): another brand picked meanwhile does not turn the button
+                // back on, and HP, which has no utility, keeps it off after the download ends.
+                ComboBox brand = TestUi.Field<ComboBox>(panel, "cboBrand");
+                Button tool = TestUi.Field<Button>(panel, "btnTool");
+                using (TestUi.Setting(nameof(Settings.ServerUrls), new List<string> { "http://127.0.0.41/" }))
+                    Assert.StartsWith("신도리코 박스 유틸리티가 아직 준비되지 않았어요.", TestUi.Answering(delegate
+                    {
+                        TestUi.Click(tool);
+                        brand.SelectedIndex = 1;
+                        Assert.False(tool.Enabled);
+                        brand.SelectedIndex = brand.Items.Count - 1;
+                        Assert.True(TestUi.WaitFor(() => tool.Text == "박스 유틸리티 설치·실행"));
+                    }).Single());
+                Assert.Equal("HP", brand.Text);
+                Assert.False(tool.Enabled);
             }
         }
 
@@ -146,6 +178,19 @@ namespace PrinterSetup.Tests
             File.WriteAllBytes(served, bytes);
             var ex = Assert.Throws<InvalidDataException>(() => ScannerPackages.Prepare(exe, cache, true, download));
             Assert.StartsWith("다운로드 파일의 크기 또는 SHA256이 다릅니다.", ex.Message);
+
+            // [파일 선택] an MSI, [설치 시작]: msiexec is not here; the support log names the chosen file.
+            string msi = Path.Combine(tmp, "drv.msi");
+            File.WriteAllBytes(msi, new byte[] { 0xD0, 0xCF, 0x11, 0xE0, 0xA1, 0xB1, 0x1A, 0xE1 });
+            using (var shell = new MainForm())
+            using (var dialog = new ScannerDriverDialog(shell))
+            {
+                TestUi.Field<TextBox>(dialog, "path").Text = msi;
+                Label status = TestUi.Field<Label>(dialog, "status");
+                TestUi.Answering(() => TestUi.Call(dialog, "StartInstaller"), null, DialogResult.Yes);
+                Assert.True(TestUi.WaitFor(() => status.Text.StartsWith("설치 시작/확인 실패")));
+                Assert.EndsWith("스캐너 설치: drv.msi / " + status.Text, File.ReadAllLines(shell.Logger.FilePath).Last());
+            }
         }
 
         // A network path is the SMB panel test's case.

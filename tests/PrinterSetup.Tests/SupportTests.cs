@@ -58,6 +58,17 @@ namespace PrinterSetup.Tests
             Assert.Equal(new[] { "canon/ScanGear.exe", "epson.zip" }, saved.Select(p => p.File));
             Assert.Equal("Canon ScanGear", saved[0].Title);
             Assert.Equal(ScannerPackages.Hash(Path.Combine(folder, "epson.zip")), saved[1].Sha256);
+
+            // A file renamed only in case is still the saved entry (Windows names ignore case), its installer offered.
+            File.Move(Path.Combine(folder, "canon", "ScanGear.exe"), Path.Combine(folder, "canon", "scangear.exe"));
+            using (ScannerCatalogDialog dialog = new ScannerCatalogDialog(folder))
+            {
+                dialog.Show();
+                ListBox list = TestUi.Field<ListBox>(dialog, "list");
+                Assert.True(TestUi.WaitFor(() => list.Items.Count == 2));
+                Assert.Equal("Canon ScanGear", TestUi.Field<TextBox>(dialog, "title").Text);
+                Assert.Contains("canon/scangear.exe", TestUi.Field<ComboBox>(dialog, "x64").Items.Cast<string>());
+            }
         }
 
         [Fact]

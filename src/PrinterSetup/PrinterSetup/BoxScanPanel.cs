@@ -125,7 +125,7 @@ namespace PrinterSetup
         void UpdateGuide()
         {
             txtGuide.Text = "\r\n[" + Cur[0] + "]\r\n\r\n" + Cur[3];
-            btnTool.Enabled = (Cur[1] != "hp");
+            btnTool.Enabled = (Cur[1] != "hp") && btnTool.Text != "박스 유틸리티 받는 중...";
             ResetReady();
         }
 
@@ -197,7 +197,7 @@ namespace PrinterSetup
 
         string Url()
         {
-            string ip = cboIp.Text.Trim();
+            string ip = Regex.Replace(cboIp.Text.Trim(), @"(?<=^|\.)0+(?=\d+(?:\.|$))", "");
             if (!Regex.IsMatch(ip, @"^[A-Za-z0-9.\-]{3,}$"))
             {
                 MessageBox.Show(this, "복합기 IP를 입력해 주세요. (예: 192.168.0.100)", "안내");
@@ -257,7 +257,7 @@ namespace PrinterSetup
                 _shell.UI(delegate
                 {
                     btnTool.Text = "박스 유틸리티 설치·실행";
-                    btnTool.Enabled = true;
+                    btnTool.Enabled = (Cur[1] != "hp");
                     if (err != null) { MessageBox.Show(this, err, "박스 유틸리티"); return; }
                     try
                     {
