@@ -71,7 +71,7 @@ namespace PrinterSetup
         readonly TextBox copier, name, email;
         readonly CheckBox favorite;
 
-        public string CopierIp { get { return Regex.Replace(copier.Text.Trim(), @"(?<=^|\.)0+(?=\d+(?:\.|$))", ""); } }
+        public string CopierIp { get { return Snmp.DecimalIp(copier.Text.Trim()); } }
         public string EntryName { get { return name.Text.Trim(); } }
         public string Email { get { return email.Text.Trim(); } }
         public bool IsN500 { get { return models.SelectedIndex == 1; } }

@@ -334,7 +334,7 @@ namespace PrinterSetup {
         }
 
         void AddByIp() {
-            string ip = System.Text.RegularExpressions.Regex.Replace(txtRange.Text.Trim(), @"(?<=^|\.)0+(?=\d+(?:\.|$))", "");
+            string ip = Snmp.DecimalIp(txtRange.Text.Trim());
             IPAddress parsed;
             if (!IPAddress.TryParse(ip, out parsed) || ip.Split('.').Length != 4) {
                 MessageBox.Show(this, "검색 대역 칸에 복합기 IP 전체를 입력한 뒤 눌러 주세요.\r\n(예: 192.168.0.53)", "안내"); return;

@@ -42,7 +42,7 @@ namespace PrinterSetup
             get
             {
                 var m = Regex.Match(cbo.Text.Trim(), @"^\d{1,3}\.\d{1,3}\.\d{1,3}\.\d{1,3}");
-                return m.Success ? Regex.Replace(m.Value, @"(?<=^|\.)0+(?=\d+(?:\.|$))", "") : cbo.Text.Trim();
+                return m.Success ? Snmp.DecimalIp(m.Value) : cbo.Text.Trim();
             }
         }
 

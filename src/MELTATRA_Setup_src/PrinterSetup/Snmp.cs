@@ -202,6 +202,11 @@ namespace PrinterSetup {
             return targets;
         }
 
+        /// <summary>"192.168.000.051" → "192.168.0.51": 앞자리 0을 8진수로 읽지 않게 합니다.</summary>
+        public static string DecimalIp(string text) {
+            return System.Text.RegularExpressions.Regex.Replace(text, @"(?<=^|\.)0+(?=\d+(?:\.|$))", "");
+        }
+
         /// <summary>"192.168.10." → 같은 앞 3옥텟의 .1~.254 대상 목록.</summary>
         public static List<IPAddress> RangeTargets(string text) {
             var targets = new List<IPAddress>();

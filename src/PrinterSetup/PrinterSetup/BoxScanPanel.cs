@@ -197,7 +197,7 @@ namespace PrinterSetup
 
         string Url()
         {
-            string ip = Regex.Replace(cboIp.Text.Trim(), @"(?<=^|\.)0+(?=\d+(?:\.|$))", "");
+            string ip = Snmp.DecimalIp(cboIp.Text.Trim());
             if (!Regex.IsMatch(ip, @"^[A-Za-z0-9.\-]{3,}$"))
             {
                 MessageBox.Show(this, "복합기 IP를 입력해 주세요. (예: 192.168.0.100)", "안내");

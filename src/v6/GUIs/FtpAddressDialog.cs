@@ -12,7 +12,7 @@ namespace PrinterSetup
         TextBox name, copier, info;
 
         public string Host { get { return hosts.Text.Trim(); } }
-        public string CopierIp { get { return System.Text.RegularExpressions.Regex.Replace(copier.Text.Trim(), @"(?<=^|\.)0+(?=\d+(?:\.|$))", ""); } }
+        public string CopierIp { get { return Snmp.DecimalIp(copier.Text.Trim()); } }
         public string EntryName { get { return name.Text.Trim(); } }
         public bool AutoRegister { get; private set; }
         public bool IsN500 { get { return models.SelectedIndex == 1; } }
