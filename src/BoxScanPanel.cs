@@ -92,9 +92,9 @@ namespace PrinterSetup
                 string u = Url();
                 if (u == null) return;
                 _readyUrl = u;
-                stepFolder.Set(2, "선택한 복합기: " + cboIp.Text.Trim() + "\r\n제조사: " + Cur[0], null);
-                stepAbbr.Set(0, "[박스 웹 화면 열기]에서 문서를 내려받으세요.", null);
-                stepTest.Set(0, "[연결 테스트]로 복합기 웹 응답을 확인해 주세요.", null);
+                stepFolder.Set(StepRow.Ok, "선택한 복합기: " + cboIp.Text.Trim() + "\r\n제조사: " + Cur[0], null);
+                stepAbbr.Set(StepRow.Wait, "[박스 웹 화면 열기]에서 문서를 내려받으세요.", null);
+                stepTest.Set(StepRow.Wait, "[연결 테스트]로 복합기 웹 응답을 확인해 주세요.", null);
                 this.btnWeb.Enabled = btnTest.Enabled = true;
             };
             left.Controls.Add(this.btnRun);
@@ -106,9 +106,9 @@ namespace PrinterSetup
             stepTest = new StepRow("3", "연결 테스트", 20, 242);
             stepTest.DetailHeight = 120;
             foreach (StepRow s in new StepRow[] { stepFolder, stepAbbr, stepTest }) s.AddTo(right);
-            stepFolder.Set(0, "제조사·복합기 IP를 선택하고 [박스 연결 준비]를 누르세요.", null);
-            stepAbbr.Set(0, "복합기 박스 문서는 웹 화면에서 내려받습니다.", null);
-            stepTest.Set(0, "복합기 웹 응답을 확인합니다. 박스 인증·문서 수신은 직접 확인하세요.", null);
+            stepFolder.Set(StepRow.Wait, "제조사·복합기 IP를 선택하고 [박스 연결 준비]를 누르세요.", null);
+            stepAbbr.Set(StepRow.Wait, "복합기 박스 문서는 웹 화면에서 내려받습니다.", null);
+            stepTest.Set(StepRow.Wait, "복합기 웹 응답을 확인합니다. 박스 인증·문서 수신은 직접 확인하세요.", null);
             btnTest = Theme.Secondary("연결 테스트", 258, 404, 226, 46);
             btnTest.Font = Theme.F(10.5f, FontStyle.Bold);
             btnTest.Enabled = false;
@@ -133,9 +133,9 @@ namespace PrinterSetup
         {
             _readyUrl = null;
             if (stepFolder == null) return;
-            stepFolder.Set(0, "제조사·복합기 IP를 선택하고 [박스 연결 준비]를 누르세요.", null);
-            stepAbbr.Set(0, "복합기 박스 문서는 웹 화면에서 내려받습니다.", null);
-            stepTest.Set(0, "복합기 웹 응답을 확인합니다. 박스 인증·문서 수신은 직접 확인하세요.", null);
+            stepFolder.Set(StepRow.Wait, "제조사·복합기 IP를 선택하고 [박스 연결 준비]를 누르세요.", null);
+            stepAbbr.Set(StepRow.Wait, "복합기 박스 문서는 웹 화면에서 내려받습니다.", null);
+            stepTest.Set(StepRow.Wait, "복합기 웹 응답을 확인합니다. 박스 인증·문서 수신은 직접 확인하세요.", null);
             btnWeb.Enabled = btnTest.Enabled = false;
         }
 
@@ -145,7 +145,7 @@ namespace PrinterSetup
             string url = _readyUrl;
             btnTest.Enabled = btnRun.Enabled = btnWeb.Enabled = false;
             cboBrand.Enabled = cboIp.Enabled = false;
-            stepTest.Set(1, "복합기 웹 응답 확인 중...", null);
+            stepTest.Set(StepRow.Busy, "복합기 웹 응답 확인 중...", null);
             Thread t = new Thread(delegate ()
             {
                 string error = null;
@@ -158,7 +158,7 @@ namespace PrinterSetup
                 catch (Exception ex) { error = ex.Message; }
                 _shell.UI(delegate
                 {
-                    stepTest.Set(error == null ? 2 : 3, error ?? "복합기 웹 연결 정상.\r\n박스 인증·문서 다운로드는 웹 화면에서 직접 확인하세요.", null);
+                    stepTest.Set(error == null ? StepRow.Ok : StepRow.Fail, error ?? "복합기 웹 연결 정상.\r\n박스 인증·문서 다운로드는 웹 화면에서 직접 확인하세요.", null);
                     btnRun.Enabled = btnTest.Enabled = btnWeb.Enabled = true;
                     cboBrand.Enabled = cboIp.Enabled = true;
                 });
@@ -213,7 +213,7 @@ namespace PrinterSetup
             try
             {
                 Process.Start(url);
-                stepAbbr.Set(4, "박스 웹 화면을 열었어요. 문서를 직접 내려받으세요.\r\n박스 문서 수신을 자동 확인한 결과는 아닙니다.", null);
+                stepAbbr.Set(StepRow.Info, "박스 웹 화면을 열었어요. 문서를 직접 내려받으세요.\r\n박스 문서 수신을 자동 확인한 결과는 아닙니다.", null);
             }
             catch (Exception ex)
             {

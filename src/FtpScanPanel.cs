@@ -93,9 +93,9 @@ namespace PrinterSetup
             stepTest = new StepRow("3", "연결 테스트", 20, 242);
             stepTest.DetailHeight = 120;
             foreach (var s in new[] { stepFolder, stepAbbr, stepTest }) s.AddTo(right);
-            stepFolder.Set(0, "왼쪽에서 [스캔 폴더 만들기]를 눌러 주세요.");
-            stepAbbr.Set(0, "폴더를 만든 뒤 FTP 주소록 등록을 진행해 주세요.");
-            stepTest.Set(0, "FTP 로그인·파일 쓰기를 확인합니다.");
+            stepFolder.Set(StepRow.Wait, "왼쪽에서 [스캔 폴더 만들기]를 눌러 주세요.");
+            stepAbbr.Set(StepRow.Wait, "폴더를 만든 뒤 FTP 주소록 등록을 진행해 주세요.");
+            stepTest.Set(StepRow.Wait, "FTP 로그인·파일 쓰기를 확인합니다.");
 
             btnAbbr = Theme.Secondary("복합기 주소록에 등록", 20, 404, 226, 46);
             btnAbbr.Font = Theme.F(10.5f, FontStyle.Bold);
@@ -116,9 +116,9 @@ namespace PrinterSetup
                     if (_path == null) return;
                     if (Changed())
                     {
-                        stepFolder.Set(0, Existing ? "입력값이 바뀌었어요. [기존 FTP 연결 확인]을 다시 진행해 주세요." : "입력값이 바뀌었어요. [스캔 폴더 만들기]로 적용해 주세요.");
-                        stepAbbr.Set(0, "설정 적용 후 FTP 주소록 값을 다시 확인해 주세요.");
-                        stepTest.Set(0, "설정값이 바뀌어 다시 확인이 필요해요.");
+                        stepFolder.Set(StepRow.Wait, Existing ? "입력값이 바뀌었어요. [기존 FTP 연결 확인]을 다시 진행해 주세요." : "입력값이 바뀌었어요. [스캔 폴더 만들기]로 적용해 주세요.");
+                        stepAbbr.Set(StepRow.Wait, "설정 적용 후 FTP 주소록 값을 다시 확인해 주세요.");
+                        stepTest.Set(StepRow.Wait, "설정값이 바뀌어 다시 확인이 필요해요.");
                     }
                     if (compact && Changed()) lblServer.Text = Existing
                         ? "입력값이 바뀌었어요. 기존 FTP 연결을 다시 확인해 주세요."
@@ -137,11 +137,11 @@ namespace PrinterSetup
             btnRun.Text = Existing ? "기존 FTP 연결 확인" : "스캔 폴더 만들기";
             btnStart.Text = Existing ? "교세라 설정" : "서버 시작";
             btnHistory.Text = Existing ? "저장 폴더 열기" : "수신 기록";
-            stepFolder.Set(0, Existing
+            stepFolder.Set(StepRow.Wait, Existing
                 ? "기존 서버에 계정·폴더를 등록한 뒤 [기존 FTP 연결 확인]을 누르세요."
                 : "[스캔 폴더 만들기]로 MELTATRA FTP를 설정하세요.");
-            stepAbbr.Set(0, "연결 확인 후 FTP 주소록 입력 도우미를 사용할 수 있어요.");
-            stepTest.Set(0, "로그인·시험 파일 업로드·실제 저장 위치를 확인합니다.");
+            stepAbbr.Set(StepRow.Wait, "연결 확인 후 FTP 주소록 입력 도우미를 사용할 수 있어요.");
+            stepTest.Set(StepRow.Wait, "로그인·시험 파일 업로드·실제 저장 위치를 확인합니다.");
             SetBusy(false);
             if (_shell != null) RefreshServerStatus();
         }
@@ -181,7 +181,7 @@ namespace PrinterSetup
             string host = FirstIp();
             SetBusy(true);
             lblServer.Text = "기존 FTP 로그인·파일 저장 위치 확인 중...";
-            stepFolder.Set(1, "기존 서버 확인 중...");
+            stepFolder.Set(StepRow.Busy, "기존 서버 확인 중...");
             new Thread(() =>
             {
                 string error = FtpConnectionTest.Check(host, port, path, user, pass, root);
@@ -192,12 +192,12 @@ namespace PrinterSetup
                     {
                         _path = path; _user = user; _pass = pass; _port = port; _root = root; _host = host;
                         txtPath.Text = path; txtPort.Text = port.ToString(); txtRoot.Text = root;
-                        stepFolder.Set(2, "기존 FTP 로그인·선택한 저장 위치 확인 정상");
+                        stepFolder.Set(StepRow.Ok, "기존 FTP 로그인·선택한 저장 위치 확인 정상");
                     }
                     else
                     {
                         _path = null;
-                        stepFolder.Set(3, error);
+                        stepFolder.Set(StepRow.Fail, error);
                     }
                     SetBusy(false);
                     lblServer.Text = error == null ? "기존 FTP 로그인·저장 위치 정상" : "기존 FTP 연결 확인 실패";
@@ -212,7 +212,7 @@ namespace PrinterSetup
             try
             {
                 var profile = FtpProfile.Load(FtpProfile.FileName);
-                if (profile != null) { txtPath.Text = profile.Folder; txtPort.Text = profile.Port.ToString(); txtUser.Text = profile.User; stepFolder.Set(0, "이전 FTP 설정을 불러왔어요. 비밀번호 입력 후 적용해 주세요."); }
+                if (profile != null) { txtPath.Text = profile.Folder; txtPort.Text = profile.Port.ToString(); txtUser.Text = profile.User; stepFolder.Set(StepRow.Wait, "이전 FTP 설정을 불러왔어요. 비밀번호 입력 후 적용해 주세요."); }
             }
             catch (Exception ex) { lblServer.Text = ex.Message; }
             RefreshServerStatus();
@@ -308,7 +308,7 @@ namespace PrinterSetup
         private bool Ready()
         {
             if (_path != null && !Changed()) return true;
-            stepTest.Set(3, Existing ? "[기존 FTP 연결 확인]을 먼저 진행해 주세요." : "[스캔 폴더 만들기]로 현재 입력값을 먼저 적용해 주세요.");
+            stepTest.Set(StepRow.Fail, Existing ? "[기존 FTP 연결 확인]을 먼저 진행해 주세요." : "[스캔 폴더 만들기]로 현재 입력값을 먼저 적용해 주세요.");
             return false;
         }
 
@@ -329,7 +329,7 @@ namespace PrinterSetup
             { MessageBox.Show(this, "FTP 포트 번호를 확인해 주세요. (보통 21)", "안내"); return; }
             try
             {
-                if (ScanCommon.CheckUser(user, pass) == 2)
+                if (ScanCommon.CheckUser(user, pass) == ScanCommon.UserMismatch)
                 {
                     if (MessageBox.Show(this,
                             "기존 스캔 계정의 비밀번호와 달라요. 입력한 비밀번호로 변경할까요?\r\n기존 복합기 주소록의 비밀번호도 수정해야 합니다.",
@@ -339,13 +339,13 @@ namespace PrinterSetup
             }
             catch (Exception ex)
             {
-                stepFolder.Set(3, "스캔 계정을 확인하지 못했어요: " + ex.Message);
+                stepFolder.Set(StepRow.Fail, "스캔 계정을 확인하지 못했어요: " + ex.Message);
                 if (_compact) MessageBox.Show(this, ex.Message, "FTP 설정 오류");
                 return;
             }
             bool shortcut = chkShortcut.Checked;
             SetBusy(true);
-            stepFolder.Set(1, "FTP 서버·폴더 설정 중입니다...");
+            stepFolder.Set(StepRow.Busy, "FTP 서버·폴더 설정 중입니다...");
             if (_compact) { lblServer.Text = "FTP 서버·폴더 설정 중입니다..."; btnRun.Text = "설정 중 · 잠시만 기다려 주세요"; }
             new Thread(() =>
             {
@@ -363,11 +363,11 @@ namespace PrinterSetup
                         _path = path; _user = user; _pass = pass; _port = port; _root = "/";
                         _host = FirstIp();
                         txtPath.Text = path; txtPort.Text = port.ToString();
-                        stepFolder.Set(2, "현재 PC: " + Environment.MachineName + "\r\n저장 폴더: " + path);
-                        stepAbbr.Set(0, "[복합기 주소록에 등록]에서 C3326·N500 자동 등록 또는 웹 도우미를 선택하세요.");
-                        stepTest.Set(0, "[연결 테스트]로 FTP 로그인·파일 쓰기를 확인해 주세요.");
+                        stepFolder.Set(StepRow.Ok, "현재 PC: " + Environment.MachineName + "\r\n저장 폴더: " + path);
+                        stepAbbr.Set(StepRow.Wait, "[복합기 주소록에 등록]에서 C3326·N500 자동 등록 또는 웹 도우미를 선택하세요.");
+                        stepTest.Set(StepRow.Wait, "[연결 테스트]로 FTP 로그인·파일 쓰기를 확인해 주세요.");
                     }
-                    else stepFolder.Set(3, error);
+                    else stepFolder.Set(StepRow.Fail, error);
                     SetBusy(false);
                     btnRun.Text = "스캔 폴더 만들기";
                     RefreshServerStatus();
@@ -393,7 +393,7 @@ namespace PrinterSetup
                 if (!dlg.AutoRegister)
                 {
                     _host = host;
-                    stepAbbr.Set(2, "사용자 확인: FTP 주소록 직접 등록 완료\r\n받을 PC: " + _host + ", 경로: " + _root);
+                    stepAbbr.Set(StepRow.Ok, "사용자 확인: FTP 주소록 직접 등록 완료\r\n받을 PC: " + _host + ", 경로: " + _root);
                     _shell.Logger.Write("FTP 주소록 직접 등록 완료 (사용자 확인), 받을 PC: " + _host);
                     return;
                 }
@@ -401,7 +401,7 @@ namespace PrinterSetup
                 string name = dlg.EntryName;
                 bool n500 = dlg.IsN500, favorite = dlg.Favorite;
                 SetBusy(true);
-                stepAbbr.Set(1, copier + " FTP 주소록 등록 중...");
+                stepAbbr.Set(StepRow.Busy, copier + " FTP 주소록 등록 중...");
                 new Thread(() =>
                 {
                     string result = null, error = null;
@@ -420,11 +420,11 @@ namespace PrinterSetup
                         if (error == null)
                         {
                             _host = host;
-                            stepAbbr.Set(2, result + " [" + name
+                            stepAbbr.Set(StepRow.Ok, result + " [" + name
                                 + "] 등록 완료\r\n받을 PC: " + host + ", 포트: " + _port + ", 경로: " + _root);
-                            stepTest.Set(0, "[연결 테스트]로 PC FTP 서버를 확인하고 실제 스캔해 주세요.");
+                            stepTest.Set(StepRow.Wait, "[연결 테스트]로 PC FTP 서버를 확인하고 실제 스캔해 주세요.");
                         }
-                        else stepAbbr.Set(3, error);
+                        else stepAbbr.Set(StepRow.Fail, error);
                         SetBusy(false);
                     });
                 }) { IsBackground = true }.Start();
@@ -436,14 +436,14 @@ namespace PrinterSetup
         {
             if (!Ready()) return;
             SetBusy(true);
-            stepTest.Set(1, "FTP 로그인·파일 쓰기 및 저장 위치 확인 중...");
+            stepTest.Set(StepRow.Busy, "FTP 로그인·파일 쓰기 및 저장 위치 확인 중...");
             new Thread(() =>
             {
                 string error = FtpConnectionTest.Check(_host, _port, _path, _user, _pass, _root);
                 _shell.Logger.Write("FTP 연결 테스트: " + (error ?? "PC FTP 로그인·저장 위치 확인 정상"));
                 _shell.UI(() =>
                 {
-                    stepTest.Set(error == null ? 2 : 3,
+                    stepTest.Set(error == null ? StepRow.Ok : StepRow.Fail,
                         error ?? "이 PC의 FTP 로그인·파일 쓰기·저장 위치 정상.\r\n실제 스캔 파일을 받았다면 추가 확인은 필요 없어요.");
                     SetBusy(false);
                 });

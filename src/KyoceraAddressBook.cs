@@ -138,7 +138,7 @@ namespace PrinterSetup
         static AddressPage Page(IKyoceraBrowser browser, string origin, int expected)
         {
             string raw = Wait(browser, origin,
-                "\r\nvar e=find('[data-bind=\"click: AddrxAdd\"]');if(!e)return '';var d=e.ownerDocument;\r\nif((new URL(d.URL).searchParams.get('arg3')||'')!=='')return '';\r\nvar footer=Array.from(d.querySelectorAll('[data-bind]')).find(function(x){return (x.getAttribute('data-bind')||'').indexOf('html: addressText')>=0;});\r\nvar rangeText=footer?footer.textContent:'';\r\nif(!footer){var modern=d.querySelector('#footerFixed .info .right');if(modern)rangeText=modern.textContent;else{var ready=Array.from(d.querySelectorAll('#dataFixed [data-bind]')).find(function(x){return x.getAttribute('data-bind')==='visible: allDocReady()';});var loading=Array.from(d.querySelectorAll('#dataFixed [data-bind]')).find(function(x){return x.getAttribute('data-bind')==='visible: !allDocReady()';});if(ready&&visible(ready)&&loading&&!visible(loading)&&ready.children.length===0&&ready.textContent.trim()===''&&d.querySelector('#footerFixed'))rangeText='0 - 0 / 0';else return '';}}\r\nvar range=rangeText.replace(/\\u00a0/g,' ').match(/(\\d+)\\s*-\\s*(\\d+)\\s*\\/\\s*(\\d+)/);if(!range)return '';\r\nvar b=d.querySelector('#anchor b')||d.querySelector('#footerFixed .pager .current');var p=b?Number(b.textContent.trim()):Number(new URL(d.URL).searchParams.get('arg1')||'1');\r\nvar names=Array.from(d.querySelectorAll('input[id^=cusdoc]')).map(function(x){var links=(x.closest('tr')||x.closest('.list-default-wrap')).querySelectorAll('a');return links.length>=2?links[1].textContent.trim():null;});\r\nvar meta={Page:p,First:Number(range[1]),Last:Number(range[2]),Total:Number(range[3]),Names:names};\r\nif(names.some(function(n){return n===null;})||names.length!==(meta.Total===0?0:meta.Last-meta.First+1))return '';\r\nreturn ("
+                ReadPage + "return ("
                 + expected + "===0||meta.Page==="
                 + expected + ")?JSON.stringify(meta):'';",
                 "주소장 목록을 읽지 못했어요. 저장하지 않았습니다.");
@@ -274,7 +274,7 @@ namespace PrinterSetup
                 for (int r = 0; r < 40; r++)
                 {
                     if (FindName(browser, origin, name)) { found = true; break; }
-                    System.Threading.Thread.Sleep(250);
+                    Thread.Sleep(250);
                 }
                 if (!found) throw new InvalidOperationException("저장한 이름을 찾지 못했어요.");
                 ClickNavigation(browser, origin, "link(" + nameLiteral + ")",

@@ -56,9 +56,9 @@ internal class MailScanPanel : ScanPanelBase {
         stepTest = new StepRow("3", "연결 테스트", 20, 242);
         stepTest.DetailHeight = 72;
         foreach (StepRow row in new[] { stepFolder, stepAbbr, stepTest }) row.AddTo(card);
-        stepFolder.Set(0, "메일 정보를 입력하고 [메일 설정 준비]를 눌러 주세요.");
-        stepAbbr.Set(0, "복합기 웹 화면에 SMTP 설정을 직접 입력합니다.");
-        stepTest.Set(0, "[연결 테스트]를 누르면 실제 테스트 메일을 보냅니다.");
+        stepFolder.Set(StepRow.Wait, "메일 정보를 입력하고 [메일 설정 준비]를 눌러 주세요.");
+        stepAbbr.Set(StepRow.Wait, "복합기 웹 화면에 SMTP 설정을 직접 입력합니다.");
+        stepTest.Set(StepRow.Wait, "[연결 테스트]를 누르면 실제 테스트 메일을 보냅니다.");
         btnConfig = Theme.Secondary("복합기 메일 설정", 20, 404, 226, 46); btnConfig.Font = Theme.F(10.5f, FontStyle.Bold);
         btnConfig.Enabled = false;
         btnConfig.Click += delegate { Configure(); };
@@ -78,7 +78,7 @@ internal class MailScanPanel : ScanPanelBase {
     void ApplyProvider() { var p = Providers[cboProv.SelectedIndex]; txtServer.Text = p[1]; txtPort.Text = p[2]; cboSec.SelectedItem = p[3]; lblHint.Text = p[4]; FillInfo(null); }
     string LoginId() { return txtMail.Text.Trim(); } // 주소 전체를 ID로 쓰는 것이 일반적
     void FillInfo(string testLine) {
-        if (testLine == null && _prepared) { _prepared = false; btnTest.Enabled = btnConfig.Enabled = false; stepFolder.Set(0, "설정값이 바뀌었어요. [메일 설정 준비]를 다시 눌러 주세요."); stepAbbr.Set(0, "변경한 값으로 복합기 SMTP 설정을 확인해 주세요."); stepTest.Set(0, "설정 적용 후 다시 테스트해 주세요."); }
+        if (testLine == null && _prepared) { _prepared = false; btnTest.Enabled = btnConfig.Enabled = false; stepFolder.Set(StepRow.Wait, "설정값이 바뀌었어요. [메일 설정 준비]를 다시 눌러 주세요."); stepAbbr.Set(StepRow.Wait, "변경한 값으로 복합기 SMTP 설정을 확인해 주세요."); stepTest.Set(StepRow.Wait, "설정 적용 후 다시 테스트해 주세요."); }
         string sec = Convert.ToString(cboSec.SelectedItem), mail = txtMail.Text.Trim();
         txtResult.Text = (testLine != null ? testLine + "\r\n\r\n" : "\r\n")
             + "  SMTP 서버      " + txtServer.Text.Trim() + "\r\n"
@@ -106,8 +106,8 @@ internal class MailScanPanel : ScanPanelBase {
         if (!ValidateSettings()) return;
         FillInfo(null);
         _prepared = true; btnTest.Enabled = btnConfig.Enabled = true;
-        stepFolder.Set(2, "SMTP: " + txtServer.Text.Trim() + ":" + txtPort.Text.Trim() + "\r\n보내는 주소: " + txtMail.Text.Trim());
-        stepAbbr.Set(0, "[복합기 메일 설정]에서 웹 입력 도우미를 여세요."); stepTest.Set(0, "[연결 테스트]를 누르면 실제 테스트 메일을 보냅니다.");
+        stepFolder.Set(StepRow.Ok, "SMTP: " + txtServer.Text.Trim() + ":" + txtPort.Text.Trim() + "\r\n보내는 주소: " + txtMail.Text.Trim());
+        stepAbbr.Set(StepRow.Wait, "[복합기 메일 설정]에서 웹 입력 도우미를 여세요."); stepTest.Set(StepRow.Wait, "[연결 테스트]를 누르면 실제 테스트 메일을 보냅니다.");
     }
     void RegisterAddress() {
         string ip, name, email;
@@ -120,7 +120,7 @@ internal class MailScanPanel : ScanPanelBase {
         }
         SetWorking(true); btnAddress.Enabled = btnRun.Enabled = btnConfig.Enabled = btnTest.Enabled = false;
         foreach (Control c in new Control[] { cboProv, cboSec, txtServer, txtPort, txtMail, txtPass, txtTo }) c.Enabled = false;
-        stepAbbr.Set(1, ip + " 이메일 주소록에 등록 중...", "이메일 주소록 등록");
+        stepAbbr.Set(StepRow.Busy, ip + " 이메일 주소록에 등록 중...", "이메일 주소록 등록");
         var th = new Thread(delegate() {
             string result = null, error = null;
             try {
@@ -130,7 +130,7 @@ internal class MailScanPanel : ScanPanelBase {
             } catch (Exception ex) { error = ex.Message; }
             _shell.Logger.Write(error == null ? "이메일 주소록 등록 확인: " + ip : "이메일 주소록 등록 실패: " + error);
             _shell.UI(delegate {
-                stepAbbr.Set(error == null ? 2 : 3,
+                stepAbbr.Set(error == null ? StepRow.Ok : StepRow.Fail,
                     error ?? result + " [" + name + "] 등록 완료"
                     + "\r\n복합기에서 실제 이메일 스캔을 확인해 주세요.", "이메일 주소록 등록");
                 SetWorking(false); btnAddress.Enabled = btnRun.Enabled = true; btnConfig.Enabled = btnTest.Enabled = _prepared;
@@ -142,7 +142,7 @@ internal class MailScanPanel : ScanPanelBase {
     void Configure() {
         if (!_prepared) return;
         using (var dlg = new MailConfigDialog(txtResult.Text))
-            if (dlg.ShowDialog(this) == DialogResult.OK) stepAbbr.Set(2, "사용자 확인: 복합기 SMTP 설정 직접 완료\r\n복합기에서 실제 메일 스캔도 확인해 주세요.");
+            if (dlg.ShowDialog(this) == DialogResult.OK) stepAbbr.Set(StepRow.Ok, "사용자 확인: 복합기 SMTP 설정 직접 완료\r\n복합기에서 실제 메일 스캔도 확인해 주세요.");
     }
     // SMTP에 직접 접속해 테스트 메일을 보낸다. 성공 = 설정이 맞다는 증거.
     void Test() {
@@ -156,7 +156,7 @@ internal class MailScanPanel : ScanPanelBase {
         btnTest.Enabled = false; btnRun.Enabled = btnConfig.Enabled = btnAddress.Enabled = false;
         foreach (Control c in new Control[] { cboProv, cboSec, txtServer, txtPort, txtMail, txtPass, txtTo }) c.Enabled = false;
         SetWorking(true);
-        stepTest.Set(1, "SMTP 로그인 및 테스트 메일 전송 중..."); FillInfo("  테스트 메일 보내는 중...");
+        stepTest.Set(StepRow.Busy, "SMTP 로그인 및 테스트 메일 전송 중..."); FillInfo("  테스트 메일 보내는 중...");
         var th = new Thread(delegate() {
             string chosen = null, lastErr = null;
             foreach (string login in logins) {
@@ -177,7 +177,7 @@ internal class MailScanPanel : ScanPanelBase {
             _shell.UI(delegate {
                 SetWorking(false); btnTest.Enabled = true; btnRun.Enabled = btnConfig.Enabled = btnAddress.Enabled = true;
                 foreach (Control c in new Control[] { cboProv, cboSec, txtServer, txtPort, txtMail, txtPass, txtTo }) c.Enabled = true;
-                stepTest.Set(final != null ? 2 : 3, final != null ? "SMTP 서버가 테스트 메일을 접수했어요.\r\n받은편지함·스팸함에서 도착 여부를 확인해 주세요." : "메일 보내기 실패: " + lastErr);
+                stepTest.Set(final != null ? StepRow.Ok : StepRow.Fail, final != null ? "SMTP 서버가 테스트 메일을 접수했어요.\r\n받은편지함·스팸함에서 도착 여부를 확인해 주세요." : "메일 보내기 실패: " + lastErr);
                 FillInfo(line);
                 if (final != null && final != mail) txtResult.Text = txtResult.Text.Replace("  사용자 ID      " + mail, "  사용자 ID      " + final);
             });

@@ -204,10 +204,10 @@ namespace PrinterSetup
         // 조용히 그대로 두지 않고 새 비밀번호로 맞춘다(사용자 확인).
         private bool ConfirmUser(string user, string pass)
         {
-            int state = 0;
+            int state = ScanCommon.UserNone;
             try { state = ScanCommon.CheckUser(user, pass); }
             catch { }
-            if (state != 2) return true;   // 없거나 / 맞으면 진행
+            if (state != ScanCommon.UserMismatch) return true;   // 없거나 / 맞으면 진행
 
             if (MessageBox.Show(this,
                 "이 PC에 이미 '" + user + "' 계정이 있는데 비밀번호가 입력한 것(" + pass + ")과 달라요.\r\n" +

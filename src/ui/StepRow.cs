@@ -5,7 +5,7 @@ namespace PrinterSetup
 {
     class StepRow
     {
-        public const int Wait = 0, Busy = 1, Ok = 2, Fail = 3, History = 4;
+        public const int Wait = 0, Busy = 1, Ok = 2, Fail = 3, Info = 4;
 
         private readonly Label icon;
         private readonly Label title;
