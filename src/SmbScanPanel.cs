@@ -32,8 +32,8 @@ namespace PrinterSetup
 
             txtPath = Row(left, "저장 폴더", 104, @"C:\Scan");
             txtPath.Width = 230;
-            Button bF = Theme.Secondary("찾기", 362, 99, 60, 28);
-            bF.Click += delegate
+            Button browse = Theme.Secondary("찾기", 362, 99, 60, 28);
+            browse.Click += delegate
             {
                 using (FolderBrowserDialog dlg = new FolderBrowserDialog())
                 {
@@ -41,7 +41,7 @@ namespace PrinterSetup
                     if (dlg.ShowDialog(this) == DialogResult.OK) txtPath.Text = dlg.SelectedPath;
                 }
             };
-            left.Controls.Add(bF);
+            left.Controls.Add(browse);
             txtShare = Row(left, "공유 이름", 144, "scan");
             txtUser = Row(left, "스캔 계정", 184, "scan");
             txtPass = Row(left, "비밀번호", 224, "");
@@ -76,7 +76,7 @@ namespace PrinterSetup
             btnAbbr = Theme.Secondary("복합기 주소록에 등록", 20, 404, 226, 46);
             btnAbbr.Font = Theme.F(10.5f, FontStyle.Bold);
             btnAbbr.Enabled = true;
-            btnAbbr.Click += delegate { RegisterAgain(); };
+            btnAbbr.Click += delegate { Register(); };
             right.Controls.Add(btnAbbr);
             btnTest = Theme.Secondary("연결 테스트", 258, 404, 226, 46);
             btnTest.Font = Theme.F(10.5f, FontStyle.Bold);
@@ -299,28 +299,28 @@ namespace PrinterSetup
         }
 
         // 선택한 복합기 주소록에 이 PC의 스캔 폴더를 등록한다.
-        private void RegisterAgain()
+        private void Register()
         {
             bool need;
             string path, share, user, pass;
             if (!PrepareAuto(out need, out path, out share, out user, out pass)) return;
             List<string> copiers = CopierAbbr.RegisteredCopiers(share);
-            string copier, name, model0, host, english;
+            string copier, name, pickedModel, host, english;
             bool auto, favorite;
             using (CopierPickDialog d = new CopierPickDialog(share, false,
                 copiers.Count > 0 ? copiers[0] : "", CopierAbbr.RegisteredName("", share), user, pass))
             {
                 if (d.ShowDialog(this) != DialogResult.OK) return;
-                copier = d.CopierIp; name = d.EntryName; auto = d.IsAuto; model0 = d.Model;
+                copier = d.CopierIp; name = d.EntryName; auto = d.IsAuto; pickedModel = d.Model;
                 host = d.SelectedHost; english = d.EnglishName; favorite = d.Favorite;
             }
 
             string canonAdminUser = "Administrator";
             string canonAdminPassword = null;
-            bool canonCompatibility = auto && CanonAddressBook.IsCompatibility(model0);
+            bool canonCompatibility = auto && CanonAddressBook.IsCompatibility(pickedModel);
             if (canonCompatibility)
             {
-                using (CanonAdminDialog d = new CanonAdminDialog(model0))
+                using (CanonAdminDialog d = new CanonAdminDialog(pickedModel))
                 {
                     if (d.ShowDialog(this) != DialogResult.OK) return;
                     canonAdminUser = d.Account;
@@ -335,7 +335,7 @@ namespace PrinterSetup
                 "선택한 받을 PC: " + host + "\r\n" +
                 "스캔 목적지: \\\\" + host + "\\" + share + "\r\n" +
                 "저장 폴더: " + path +
-                (CanonAddressBook.IsSupported(model0) ? "\r\n같은 이름의 SMB 수신인이 하나 있으면 위 설정으로 수정합니다." : "") +
+                (CanonAddressBook.IsSupported(pickedModel) ? "\r\n같은 이름의 SMB 수신인이 하나 있으면 위 설정으로 수정합니다." : "") +
                 "\r\n\r\n이 값으로 폴더 설정과 주소록 등록을 진행할까요?",
                 "스캔 받을 PC 확인", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
 
@@ -358,7 +358,7 @@ namespace PrinterSetup
                     {
                         canonClient = CanonAddressBook.Connect(copier, canonAdminPassword, canonAdminUser);
                         // 같은 계열이어도 모델마다 SMB 필드 구성이 다를 수 있으므로 선택한 기종을 다시 확인한다.
-                        if (CanonAddressBook.ModelCode(canonClient.ModelName) != CanonAddressBook.ModelCode(model0))
+                        if (CanonAddressBook.ModelCode(canonClient.ModelName) != CanonAddressBook.ModelCode(pickedModel))
                             throw new InvalidOperationException("선택한 기종과 웹 화면의 기종이 달라 등록하지 않았어요.");
                         _shell.UI(delegate { stepAbbr.Set(STEP_RUN, "캐논 SMB 주소록 호환 양식 확인 중...", null); });
                         CanonSmbCompatibility.Prepare(canonClient, name, host, share, user);
@@ -393,14 +393,14 @@ namespace PrinterSetup
                     _shell.UI(delegate
                     {
                         bool done;
-                        using (ManualAbbrDialog d = new ManualAbbrDialog(copier, model0, name, host, share, user, pass))
+                        using (ManualAbbrDialog d = new ManualAbbrDialog(copier, pickedModel, name, host, share, user, pass))
                             done = (d.ShowDialog(this) == DialogResult.OK);
                         if (done)
                         {
                             CopierAbbr.Remember(copier, host, share, name, "manual");
-                            _shell.Logger.Write("복합기 주소록 직접 등록 표시 (" + model0 + " "
+                            _shell.Logger.Write("복합기 주소록 직접 등록 표시 (" + pickedModel + " "
                                 + copier + ", 이름 " + name + ", \\\\" + host + "\\" + share + ")");
-                            stepAbbr.Set(STEP_OK, (model0.Length > 0 ? model0 + " " : "") + "(" + copier
+                            stepAbbr.Set(STEP_OK, (pickedModel.Length > 0 ? pickedModel + " " : "") + "(" + copier
                                 + ") 주소록에 [" + name + "] 직접 등록 완료",
                                 null);
                             stepTest.Set(STEP_NONE, "[연결 테스트]로 PC 쪽을 확인하고, 복합기에서 실제로 스캔해 보세요.", null);
@@ -415,12 +415,12 @@ namespace PrinterSetup
                 string model = null, err = null;
                 try
                 {
-                    bool canonFamily = CanonAddressBook.IsSupported(model0);
-                    bool kmatc = KyoceraAddressBook.IsSupported(model0);
-                    if (kmatc)
+                    bool canonFamily = CanonAddressBook.IsSupported(pickedModel);
+                    bool kyocera = KyoceraAddressBook.IsSupported(pickedModel);
+                    if (kyocera)
                         model = KyoceraAddressBook.RegisterSmb(copier, name, english, host, share, user, pass,
-                            _shell.Logger.Write, model0.IndexOf("MA3500cifx", StringComparison.OrdinalIgnoreCase) >= 0);
-                    if (model0.Length == 0 && model == null)
+                            _shell.Logger.Write, pickedModel.IndexOf("MA3500cifx", StringComparison.OrdinalIgnoreCase) >= 0);
+                    if (pickedModel.Length == 0 && model == null)
                     {
                         // 기종을 모르면 캐논 방식으로 먼저 시도하고, 지원하지 않으면 일반 방식으로 넘어간다.
                         try
@@ -437,7 +437,7 @@ namespace PrinterSetup
                                 ? CanonAddressBook.Register(canonClient, name, host, share, user, pass, _shell.Logger.Write, false)
                                 : CanonAddressBook.RegisterSmb(copier, name, host, share, user, pass, _shell.Logger.Write, null)
                             : CopierAbbr.RegisterSmb(copier, name, host, share, user, pass, _shell.Logger.Write, favorite);
-                    CopierAbbr.Remember(copier, host, share, name, kmatc ? "kyocera" : canonFamily ? "canon" : "auto");
+                    CopierAbbr.Remember(copier, host, share, name, kyocera ? "kyocera" : canonFamily ? "canon" : "auto");
                     _shell.Logger.Write("복합기 주소록 등록 (" + model + " " + copier + ", 이름 " + name
                         + ", \\\\" + host + "\\" + share + ", 계정 " + user + ")");
                 }
@@ -453,7 +453,7 @@ namespace PrinterSetup
                     else if (err.IndexOf("지원하지 않아요", StringComparison.Ordinal) >= 0)
                     {
                         bool done;
-                        using (ManualAbbrDialog d = new ManualAbbrDialog(copier, model0, name, host, share, user, pass))
+                        using (ManualAbbrDialog d = new ManualAbbrDialog(copier, pickedModel, name, host, share, user, pass))
                             done = (d.ShowDialog(this) == DialogResult.OK);
                         if (done)
                         {

@@ -71,15 +71,15 @@ namespace PrinterSetup
 
             // 2) 포트를 만듭니다
             status("포트 만드는 중...");
-            foreach (string port in job.Options.Select(wi => job.PortFor(wi)).Distinct())
+            foreach (string port in job.Options.Select(option => job.PortFor(option)).Distinct())
                 EnsurePort(port, job.Ip);
 
             // 3) 프린터를 만듭니다
             int count = 0;
             var noteList = new List<string>();
-            foreach (var wi in job.Options)
+            foreach (var option in job.Options)
             {
-                string pname = job.NameFor(wi);
+                string pname = job.NameFor(option);
                 status("프린터 추가 중... " + pname);
                 if (Native.PrinterExists(pname))
                 {
@@ -87,25 +87,25 @@ namespace PrinterSetup
                     DeletePrinter(pname);
                     _log("  기존 프린터 삭제: " + pname);
                 }
-                AddPrinter(pname, job.Driver.Name, job.PortFor(wi));
+                AddPrinter(pname, job.Driver.Name, job.PortFor(option));
                 if (!Native.PrinterExists(pname))
                     throw new Exception("추가한 프린터를 확인하지 못했어요: " + pname);
                 created.Add(pname);
                 count++;
                 // 만든 프린터에 컬러/흑백·단면/양면 옵션을 적용합니다
                 string note = null;
-                if (wi.ColorSet || wi.Duplex > 0)
+                if (option.ColorSet || option.Duplex > 0)
                 {
-                    try { note = ApplyDevMode(pname, wi.ColorSet, wi.Color, wi.Duplex); }
+                    try { note = ApplyDevMode(pname, option.ColorSet, option.Color, option.Duplex); }
                     catch (Exception ex) { note = ex.Message; }
                 }
                 if (note != null)
                 {
                     _log("  (주의) '" + pname + "' 인쇄 옵션: " + note);
-                    noteList.Add(wi.Label + " 옵션 확인 필요: " + note);
+                    noteList.Add(option.Label + " 옵션 확인 필요: " + note);
                 }
-                _log("  프린터 추가: " + pname + " (포트 " + job.PortFor(wi) + ")");
-                if (wi.IsDefault) defaultName = pname;
+                _log("  프린터 추가: " + pname + " (포트 " + job.PortFor(option) + ")");
+                if (option.IsDefault) defaultName = pname;
             }
 
             string done = "설치 완료 · 프린터 " + count + "개";
@@ -272,14 +272,14 @@ namespace PrinterSetup
             scope.Options.EnablePrivileges = true;
             scope.Connect();
             using (var cls = new ManagementClass(scope, new ManagementPath("Win32_TCPIPPrinterPort"), null))
-            using (var port0 = cls.CreateInstance())
+            using (var newPort = cls.CreateInstance())
             {
-                port0["Name"] = port;
-                port0["HostAddress"] = ip;
-                port0["PortNumber"] = (UInt32)9100;
-                port0["Protocol"] = (UInt32)1; // RAW
-                port0["SNMPEnabled"] = false;
-                port0.Put();
+                newPort["Name"] = port;
+                newPort["HostAddress"] = ip;
+                newPort["PortNumber"] = (UInt32)9100;
+                newPort["Protocol"] = (UInt32)1; // RAW
+                newPort["SNMPEnabled"] = false;
+                newPort.Put();
             }
             _log("  포트 생성: " + port);
         }
