@@ -57,27 +57,26 @@ namespace PrinterSetup
             left.Controls.Add(cboIp);
             left.Controls.Add(L("설치된 복합기 IP를 선택하거나 직접 입력하세요.", 126, 172, Theme.F(8.5f), Theme.Muted));
 
-            Button btnWeb = Theme.Secondary("박스 웹 화면 열기", 20, 404, 226, 46);
+            btnWeb = Theme.Secondary("박스 웹 화면 열기", 20, 404, 226, 46);
             btnWeb.Font = Theme.F(10.5f, FontStyle.Bold);
             btnWeb.Enabled = false;
-            this.btnWeb = btnWeb;
             btnWeb.Click += delegate { OpenWeb(); };
             right.Controls.Add(btnWeb);
 
-            this.btnTool = Theme.Secondary("박스 유틸리티 설치·실행", 20, 214, 400, 42);
-            this.btnTool.Font = Theme.F(10.5f, FontStyle.Bold);
-            this.btnTool.Click += delegate { RunTool(); };
-            left.Controls.Add(this.btnTool);
+            btnTool = Theme.Secondary("박스 유틸리티 설치·실행", 20, 214, 400, 42);
+            btnTool.Font = Theme.F(10.5f, FontStyle.Bold);
+            btnTool.Click += delegate { RunTool(); };
+            left.Controls.Add(btnTool);
 
-            this.btnShort = Theme.Secondary("바탕화면에 '복합기 박스' 바로가기 만들기", 20, 266, 400, 42);
-            this.btnShort.Click += delegate
+            btnShort = Theme.Secondary("바탕화면에 '복합기 박스' 바로가기 만들기", 20, 266, 400, 42);
+            btnShort.Click += delegate
             {
                 string u = Url();
                 if (u == null) return;
                 if (ScanCommon.Shortcut("복합기 박스", u)) MessageBox.Show(this, "바탕화면에 '복합기 박스' 바로가기를 만들었어요.", "안내");
                 else MessageBox.Show(this, "바로가기를 만들지 못했어요.", "안내");
             };
-            left.Controls.Add(this.btnShort);
+            left.Controls.Add(btnShort);
 
             Button btnGuide = Theme.Secondary("제조사별 사용 방법 보기", 20, 318, 400, 42);
             btnGuide.Click += delegate { MessageBox.Show(this, txtGuide.Text, "박스 사용 방법"); };
@@ -85,9 +84,9 @@ namespace PrinterSetup
 
             left.Controls.Add(L("· 박스 비밀번호는 복합기 담당자에게 확인해 주세요.", 20, 376, Theme.F(9f), Theme.Muted));
 
-            this.btnRun = Theme.Primary("박스 연결 준비", 20, 404, 400, 46);
-            this.btnRun.Font = Theme.F(12f, FontStyle.Bold);
-            this.btnRun.Click += delegate
+            btnRun = Theme.Primary("박스 연결 준비", 20, 404, 400, 46);
+            btnRun.Font = Theme.F(12f, FontStyle.Bold);
+            btnRun.Click += delegate
             {
                 string u = Url();
                 if (u == null) return;
@@ -95,9 +94,9 @@ namespace PrinterSetup
                 stepFolder.Set(StepRow.Ok, "선택한 복합기: " + cboIp.Text.Trim() + "\r\n제조사: " + Cur[0], null);
                 stepAbbr.Set(StepRow.Wait, "[박스 웹 화면 열기]에서 문서를 내려받으세요.", null);
                 stepTest.Set(StepRow.Wait, "[연결 테스트]로 복합기 웹 응답을 확인해 주세요.", null);
-                this.btnWeb.Enabled = btnTest.Enabled = true;
+                btnWeb.Enabled = btnTest.Enabled = true;
             };
-            left.Controls.Add(this.btnRun);
+            left.Controls.Add(btnRun);
 
             right.Controls.Add(L("진행 상태", 20, 18, Theme.F(13f, FontStyle.Bold), Theme.Text));
             txtGuide = new TextBox();

@@ -298,7 +298,7 @@ namespace PrinterSetup
                         if (sc.Status != ServiceControllerStatus.Stopped)
                         {
                             sc.Stop();
-                            sc.WaitForStatus(ServiceControllerStatus.Stopped, System.TimeSpan.FromSeconds(30));
+                            sc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
                         }
                         // 대기 중인 작업 파일 삭제
                         string dir = Path.Combine(Environment.SystemDirectory, @"spool\PRINTERS");
@@ -308,7 +308,7 @@ namespace PrinterSetup
                                 try { File.Delete(f); removed++; } catch { }
                             }
                         sc.Start();
-                        sc.WaitForStatus(ServiceControllerStatus.Running, System.TimeSpan.FromSeconds(30));
+                        sc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
                     }
                     result = "인쇄 서비스를 다시 시작했어요. (정리한 파일 " + removed + "개)\r\n다시 인쇄해 보세요.";
                     _shell.Logger.Write("스풀러 재시작, 대기열 파일 " + removed + "개 삭제");

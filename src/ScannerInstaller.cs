@@ -46,7 +46,7 @@ namespace PrinterSetup
         }
 
         internal static void WaitForWindowsInstaller(
-            System.Action<string> status, System.Func<bool> check = null, int timeoutMs = 120000, int intervalMs = 500)
+            Action<string> status, Func<bool> check = null, int timeoutMs = 120000, int intervalMs = 500)
         {
             check = check ?? WindowsInstallerBusy;
             var watch = Stopwatch.StartNew();
@@ -144,10 +144,10 @@ namespace PrinterSetup
             Shown += delegate { LoadList(); };
         }
 
-        private void Ui(System.Action a)
+        private void Ui(Action a)
         {
-            if (this.IsDisposed || this.Disposing) return;
-            try { this.BeginInvoke(a); }
+            if (IsDisposed || Disposing) return;
+            try { BeginInvoke(a); }
             catch (InvalidOperationException) { }
         }
 
@@ -201,10 +201,9 @@ namespace PrinterSetup
                 {
                     using (SetupLease.EnterScannerInstall())
                     {
-                        var selected = p;
                         var cache = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GallaTo", "scanner-cache");
                         var x64 = Environment.Is64BitOperatingSystem;
-                        var file = ScannerPackages.Prepare(selected, cache, x64, delegate (string name, string dest)
+                        var file = ScannerPackages.Prepare(p, cache, x64, delegate (string name, string dest)
                         {
                             Downloader.DownloadFile(source, name, dest, delegate (long done, long total) { Ui(delegate { status.Text = "다운로드 중 · " + (done / 1048576.0).ToString("0.0") + " MB" + (total > 0 ? " / " + (total / 1048576.0).ToString("0.0") + " MB" : ""); }); });
                             Ui(delegate { status.Text = "파일 검증 · 압축 해제 중..."; });

@@ -26,7 +26,6 @@ namespace PrinterSetup
             Panel right = Theme.CardPanel(476, 4, 504, 466);
             Controls.Add(right);
 
-            TextBox t;
             left.Controls.Add(L("SMB 스캔 · 복합기 → 이 PC 공유 폴더", 20, 18, Theme.F(13f, FontStyle.Bold), Theme.Text));
             left.Controls.Add(L("스캔 전용 계정과 공유 폴더를 만들고\r\n방화벽까지 한 번에 설정합니다.", 20, 50, Theme.F(9.5f), Theme.Muted));
 
@@ -48,9 +47,7 @@ namespace PrinterSetup
             txtPass.UseSystemPasswordChar = true;
             txtUser.ReadOnly = true;  // 계정은 scan 고정
 
-            TextBox[] ins = new TextBox[] { txtPath, txtShare, txtUser, txtPass };
-            int ti;
-            for (ti = 0; ti < ins.Length; ti++) { t = ins[ti]; t.TextChanged += delegate { OnInputChanged(); }; }
+            foreach (TextBox t in new TextBox[] { txtPath, txtShare, txtUser, txtPass }) t.TextChanged += delegate { OnInputChanged(); };
 
             chkShortcut = Check(left, "바탕화면에 스캔폴더 바로가기", 268);
             chkLegacy = Check(left, "구형 복합기 수신 호환 (SMB 서명 요구 해제·재시작 필요)", 294);
@@ -66,9 +63,7 @@ namespace PrinterSetup
             stepAbbr = new StepRow("2", "복합기 주소록 등록", 20, 150);
             stepTest = new StepRow("3", "연결 테스트", 20, 242);
             stepTest.DetailHeight = 120;
-            StepRow[] srs = new StepRow[] { stepFolder, stepAbbr, stepTest };
-            int si;
-            for (si = 0; si < srs.Length; si++) srs[si].AddTo(right);
+            foreach (StepRow s in new StepRow[] { stepFolder, stepAbbr, stepTest }) s.AddTo(right);
             stepFolder.Set(STEP_NONE, "왼쪽에서 [스캔 폴더 만들기]를 눌러 주세요.", null);
             stepAbbr.Set(STEP_NONE, "폴더를 만든 뒤 진행할 수 있어요.", null);
             stepTest.Set(STEP_NONE, "주소록 등록 후 복합기 연결까지 확인해요.", null);

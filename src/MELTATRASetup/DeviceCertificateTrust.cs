@@ -79,10 +79,9 @@ namespace PrinterSetup
                 try{if(!connect.AsyncWaitHandle.WaitOne(10000))throw new IOException("복합기 HTTPS 연결 시간 초과");client.EndConnect(connect);}
                 finally{connect.AsyncWaitHandle.Close();}
                 NetworkStream tcp=client.GetStream();
-                bool managesOwnStream=false;
                 RemoteCertificateValidationCallback policy=delegate(object sender,X509Certificate cert,X509Chain chain,SslPolicyErrors problem)
                 {if(cert!=null)certificate=cert.GetRawCertData();errors=problem;return problem==SslPolicyErrors.None;};
-                using(SslStream ssl=new SslStream(tcp,managesOwnStream,policy))
+                using(SslStream ssl=new SslStream(tcp,false,policy))
                 {
                     ssl.ReadTimeout=ssl.WriteTimeout=10000;
                     try{ssl.AuthenticateAsClient(uri.Host,null,SslProtocols.Tls12,true);}

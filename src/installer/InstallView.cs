@@ -144,7 +144,7 @@ namespace PrinterSetup {
             detailBody.Controls.Add(CardLabel("인쇄면", 18, 258, Theme.F(9f), Theme.Muted));
             cSimplex = Theme.Chip("단면", 70, 250, 126, 34); cDuplex = Theme.Chip("양면", 200, 250, 126, 34);
             foreach (CheckBox chip in new CheckBox[] { cMono, cColor, cSimplex, cDuplex })
-                { CheckBox cb = chip; cb.CheckedChanged += delegate { OnPresetChanged(cb); }; detailBody.Controls.Add(cb); }
+                { chip.CheckedChanged += delegate { OnPresetChanged(chip); }; detailBody.Controls.Add(chip); }
 
             detailBody.Controls.Add(CardLabel("양면 방향", 18, 298, Theme.F(9f), Theme.Muted));
             dDir = new ComboBox(); dDir.DropDownStyle = ComboBoxStyle.DropDownList;
@@ -410,8 +410,8 @@ namespace PrinterSetup {
                     PrinterJob job = jobs[i];
                     Status("[" + (i + 1) + "/" + jobs.Count + "] " + job.BaseName + " 설치 중...", Theme.Brand);
                     List<string> made = new List<string>();
-                    string last = ""; string defMade; bool done;
-                    done = printing.Install(job, delegate(string msg) {
+                    string last = ""; string defMade;
+                    bool done = printing.Install(job, delegate(string msg) {
                         last = msg; _shell.UI(delegate { SetStatus(s, Short(msg), msg.StartsWith("실패") ? Theme.Bad : Theme.Brand); });
                     }, made, out defMade);
                     if (defMade != null) lastDefault = defMade;
