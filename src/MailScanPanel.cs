@@ -1,5 +1,5 @@
 using System; using System.Collections.Generic; using System.Drawing; using System.IO; using System.Net; using System.Net.Security; using System.Net.Sockets; using System.Security.Cryptography.X509Certificates; using System.Security.Authentication; using System.Text; using System.Text.RegularExpressions; using System.Threading; using System.Windows.Forms; namespace PrinterSetup {
-// ───── E-MAIL 스캔 (STEP 2) : 메일 서버 설정 ─────
+// ───── E-MAIL 스캔 : 메일 서버 설정 ─────
 internal class MailScanPanel : ScanPanelBase {
     ComboBox cboProv, cboSec;
     TextBox txtServer, txtPort, txtMail, txtPass, txtTo, txtResult;

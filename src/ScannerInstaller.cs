@@ -201,7 +201,7 @@ namespace PrinterSetup
                 {
                     using (SetupLease.EnterScannerInstall())
                     {
-                        var cache = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GallaTo", "scanner-cache");
+                        var cache = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MELTATRASetup", "scanner-cache");
                         var x64 = Environment.Is64BitOperatingSystem;
                         var file = ScannerPackages.Prepare(p, cache, x64, delegate (string name, string dest)
                         {
