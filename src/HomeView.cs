@@ -14,22 +14,22 @@ namespace PrinterSetup {
             hero.Size = new Size(1000, 214);
             Controls.Add(hero);
 
-            var c1 = AddTile("\uE749", "Printer Setup", "프린터 설치",
+            var install = AddTile("\uE749", "Printer Setup", "프린터 설치",
                 "사무실 네트워크의 복합기/프린터를\r\n자동으로 검색하고 드라이버를 설치합니다.",
                 28, 226, (s, e) => shell.OpenInstall());
-            c1.Highlight = true; c1.Watermark = "\uE749";
-            var c2 = AddTile("\uE8FE", "Scan Setup", "스캔 설치",
+            install.Highlight = true; install.Watermark = "\uE749";
+            var scan = AddTile("\uE8FE", "Scan Setup", "스캔 설치",
                 "SMB · FTP · BOX · E-MAIL 중 원하는 방식으로\r\n복합기 스캔을 바로 설정합니다.",
                 508, 226, (s, e) => shell.OpenScan());
-            c2.IconBg = Color.FromArgb(222, 236, 255); c2.IconFg = Theme.Navy; c2.Watermark = "\uE8A5";
-            var c3 = AddTile("\uE90F", "Troubleshooting", "프린터 관리 · 문제 해결",
+            scan.IconBg = Color.FromArgb(222, 236, 255); scan.IconFg = Theme.Navy; scan.Watermark = "\uE8A5";
+            var fix = AddTile("\uE90F", "Troubleshooting", "프린터 관리 · 문제 해결",
                 "설치된 프린터 확인, 삭제, 테스트 페이지 인쇄,\r\n기본 프린터 설정 등 문제를 해결합니다.",
                 28, 390, (s, e) => shell.OpenFix());
-            c3.IconBg = Color.FromArgb(255, 234, 216); c3.IconFg = Color.FromArgb(45, 45, 45); c3.Watermark = "\uE713";
-            var c4 = AddTile("\uE95B", "Customer Support", "고객센터",
+            fix.IconBg = Color.FromArgb(255, 234, 216); fix.IconFg = Color.FromArgb(45, 45, 45); fix.Watermark = "\uE713";
+            var support = AddTile("\uE95B", "Customer Support", "고객센터",
                 "전화 " + Settings.Phone + "  ·  원격 상담\r\n문제가 생기면 언제든 바로 도와드립니다.",
                 508, 390, (s, e) => shell.OpenSupport());
-            c4.IconBg = Color.FromArgb(220, 245, 232); c4.IconFg = Color.FromArgb(45, 45, 45); c4.Watermark = "\uE95B";
+            support.IconBg = Color.FromArgb(220, 245, 232); support.IconFg = Color.FromArgb(45, 45, 45); support.Watermark = "\uE95B";
 
             var strip = new TrustStrip();
             strip.Location = new Point(0, 548);

@@ -95,10 +95,10 @@ namespace PrinterSetup {
                 byte tag; int s, l;
                 var outer = new Ber(d, 0, n);
                 if (!outer.Next(out tag, out s, out l) || tag != 0x30) return false;
-                var ber1 = new Ber(d, s, s + l);
-                if (!ber1.Next(out tag, out s, out l) || tag != 0x02) return false;        // version
-                if (!ber1.Next(out tag, out s, out l) || tag != 0x04) return false;        // community
-                if (!ber1.Next(out tag, out s, out l) || tag != 0xA2) return false;        // GetResponse PDU
+                var message = new Ber(d, s, s + l);
+                if (!message.Next(out tag, out s, out l) || tag != 0x02) return false;     // version
+                if (!message.Next(out tag, out s, out l) || tag != 0x04) return false;     // community
+                if (!message.Next(out tag, out s, out l) || tag != 0xA2) return false;     // GetResponse PDU
                 var pdu = new Ber(d, s, s + l);
                 if (!pdu.Next(out tag, out s, out l) || tag != 0x02) return false;        // request-id
                 requestId = ReadInt(d, s, l);

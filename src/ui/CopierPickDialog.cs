@@ -58,16 +58,16 @@ namespace PrinterSetup
             Font = Theme.F(9.5f);
             ClientSize = new Size(420, testMode ? 236 : 358);
 
-            var t1 = Theme.MakeLabel(testMode ? "어느 복합기로 테스트할까요?" : "어느 복합기에 등록할까요?", 20, 16, Theme.F(12, FontStyle.Bold), Theme.Text);
-            t1.BackColor = Color.White;
-            Controls.Add(t1);
+            var title = Theme.MakeLabel(testMode ? "어느 복합기로 테스트할까요?" : "어느 복합기에 등록할까요?", 20, 16, Theme.F(12, FontStyle.Bold), Theme.Text);
+            title.BackColor = Color.White;
+            Controls.Add(title);
             var sub = Theme.MakeLabel(testMode ? "선택한 복합기만 검사해요. 이전 기록은 제외해요." : "신도리코·캐논 10기종 SMB (추가 8기종 호환 확인)·교세라 M6630 / MA3500cifx", 20, 46, Theme.F(9), Theme.Muted);
             sub.BackColor = Color.White;
             Controls.Add(sub);
 
-            var l2 = Theme.MakeLabel("복합기", 20, 86, Theme.F(9.5f, FontStyle.Bold), Theme.Text);
-            l2.BackColor = Color.White;
-            Controls.Add(l2);
+            var copierLabel = Theme.MakeLabel("복합기", 20, 86, Theme.F(9.5f, FontStyle.Bold), Theme.Text);
+            copierLabel.BackColor = Color.White;
+            Controls.Add(copierLabel);
             cbo = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Location = new Point(110, 82), Width = 290 };
             cbo.Items.Add("복합기 검색중 잠시만 기다려주세요");
             cbo.SelectedIndex = 0;
@@ -80,18 +80,18 @@ namespace PrinterSetup
             int infoY = 112;
             if (!testMode)
             {
-                var l3 = Theme.MakeLabel("주소록 이름", 20, 124, Theme.F(9.5f, FontStyle.Bold), Theme.Text);
-                l3.BackColor = Color.White;
-                Controls.Add(l3);
+                var nameLabel = Theme.MakeLabel("주소록 이름", 20, 124, Theme.F(9.5f, FontStyle.Bold), Theme.Text);
+                nameLabel.BackColor = Color.White;
+                Controls.Add(nameLabel);
                 txtName = new TextBox { Location = new Point(110, 120), Width = 290, MaxLength = 24, Text = initialName == null ? "" : initialName };
                 Controls.Add(txtName);
                 var hint = Theme.MakeLabel("복합기 화면에 보일 사용자 이름 (예: 홍길동)", 110, 146, Theme.F(8f), Theme.Muted);
                 hint.BackColor = Color.White;
                 Controls.Add(hint);
 
-                var le = Theme.MakeLabel("이름(영문)", 20, 174, Theme.F(9.5f, FontStyle.Bold), Theme.Text);
-                le.BackColor = Color.White;
-                Controls.Add(le);
+                var englishLabel = Theme.MakeLabel("이름(영문)", 20, 174, Theme.F(9.5f, FontStyle.Bold), Theme.Text);
+                englishLabel.BackColor = Color.White;
+                Controls.Add(englishLabel);
                 txtEnglish = new TextBox { Location = new Point(110, 170), Width = 290, MaxLength = 32, Text = KyoceraAddressBook.EnglishName(txtName.Text) };
                 Controls.Add(txtEnglish);
                 txtName.TextChanged += delegate { txtEnglish.Text = KyoceraAddressBook.EnglishName(txtName.Text); };
@@ -99,9 +99,9 @@ namespace PrinterSetup
                 hint2.BackColor = Color.White;
                 Controls.Add(hint2);
 
-                var lh = Theme.MakeLabel("받을 PC", 20, 220, Theme.F(9.5f, FontStyle.Bold), Theme.Text);
-                lh.BackColor = Color.White;
-                Controls.Add(lh);
+                var hostLabel = Theme.MakeLabel("받을 PC", 20, 220, Theme.F(9.5f, FontStyle.Bold), Theme.Text);
+                hostLabel.BackColor = Color.White;
+                Controls.Add(hostLabel);
                 cboHost = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Location = new Point(110, 216), Width = 290 };
                 cboHost.Items.Add(Environment.MachineName);
                 foreach (string a in Snmp.LocalAddresses())
