@@ -14,7 +14,6 @@ using System.Windows.Forms;
 using System.Windows.Automation;
 using Microsoft.Win32;
 using Microsoft.CSharp;
-using IOPath = System.IO.Path;
 using System.Management;
 using System.ServiceProcess;
 
@@ -33,8 +32,8 @@ namespace PrinterSetup {
                 }
             }
         }
-        public static string LogDirectory { get { return IOPath.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "MELTATRASetup", "ftp-logs"); } }
-        static string AppCmd { get { return IOPath.Combine(Printing.SysPath("inetsrv"), "appcmd.exe"); } }
+        public static string LogDirectory { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "MELTATRASetup", "ftp-logs"); } }
+        static string AppCmd { get { return Path.Combine(Printing.SysPath("inetsrv"), "appcmd.exe"); } }
         static string Execute(string args) {
             if (!File.Exists(AppCmd)) throw new Exception("FTP 서버가 아직 설치되지 않았어요.");
             string output;
@@ -99,7 +98,7 @@ namespace PrinterSetup {
             int site;
             if (!int.TryParse(SiteId(), out site))
                 throw new Exception("MELTATRA FTP 서버가 없어요.");
-            string dir = IOPath.Combine(LogDirectory, "FTPSVC" + site);
+            string dir = Path.Combine(LogDirectory, "FTPSVC" + site);
             List<FtpReceipt> receipts = new List<FtpReceipt>();
             if (Directory.Exists(dir)) {
                 foreach (string file in Directory.GetFiles(dir, "*.log").OrderByDescending(delegate(string f) { return File.GetLastWriteTimeUtc(f); })
