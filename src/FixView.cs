@@ -52,7 +52,7 @@ namespace PrinterSetup
             btnRefresh = Btn(card, "새로고침",    ref rx, 86);
             btnRefresh.Click += (s, e) => RefreshList();
             btnCheck.Click   += (s, e) => CheckConnection();
-            btnTest.Click    += (s, e) => WithSelected(r => { if (r.Name.IndexOf('"') >= 0) { MessageBox.Show(this, "프린터 이름을 확인하세요.", "안내"); return; } Printing.PrintTestPage(r.Name);
+            btnTest.Click    += (s, e) => WithSelected(r => { try { Printing.PrintTestPage(r.Name); } catch (ArgumentException ex) { MessageBox.Show(this, ex.Message, "안내"); return; }
                 MessageBox.Show(this, "'" + r.Name + "' 로 테스트 페이지를 보냈어요.", "안내"); });
             btnDefault.Click += (s, e) => WithSelected(r =>
             {

@@ -342,6 +342,7 @@ namespace PrinterSetup
         // 테스트 페이지를 인쇄합니다
         public static void PrintTestPage(string name)
         {
+            if (name.IndexOf('"') >= 0) throw new ArgumentException("프린터 이름을 확인하세요.");
             string o;
             RunProcess(SysPath("rundll32.exe"), "printui.dll,PrintUIEntry /k /n \"" + name + "\"", Encoding.Default, out o);
         }
