@@ -46,7 +46,7 @@ namespace PrinterSetup
             };
             Controls.Add(open);
             Button copy = Theme.Secondary("입력값 복사", 20, 438, 108, 36);
-            copy.Click += delegate { try { Clipboard.SetText(info.Text); } catch { } };
+            copy.Click += delegate { try { Clipboard.SetText(info.Text); } catch (Exception ex) { MessageBox.Show(this, "복사하지 못했어요: " + ex.Message, "안내"); } };
             Controls.Add(copy); Button ok = Theme.Secondary("직접 등록 완료", 274, 438, 106, 36);
             ok.Click += delegate { if (string.IsNullOrWhiteSpace(name.Text)) { MessageBox.Show(this, "주소록 이름을 입력해 주세요."); return; } DialogResult = DialogResult.OK; }; Controls.Add(ok);
             Button auto = Theme.Primary("자동 등록", 138, 438, 126, 36);

@@ -214,7 +214,7 @@ namespace PrinterSetup
                 var profile = FtpProfile.Load(FtpProfile.FileName);
                 if (profile != null) { txtPath.Text = profile.Folder; txtPort.Text = profile.Port.ToString(); txtUser.Text = profile.User; stepFolder.Set(StepRow.Wait, "이전 FTP 설정을 불러왔어요. 비밀번호 입력 후 적용해 주세요."); }
             }
-            catch (Exception ex) { lblServer.Text = ex.Message; }
+            catch (Exception ex) { lblServer.Text = ex.Message; return; }
             RefreshServerStatus();
         }
 

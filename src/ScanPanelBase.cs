@@ -67,7 +67,7 @@ namespace PrinterSetup
             {
                 try { Clipboard.SetText(src.Text);
                       MessageBox.Show(this, "복사했어요. 카톡 등에 붙여넣어 기사님께 보내 주세요.", "안내"); }
-                catch { }
+                catch (Exception ex) { MessageBox.Show(this, "복사하지 못했어요: " + ex.Message, "안내"); }
             };
             parent.Controls.Add(b);
             return b;

@@ -58,6 +58,7 @@ namespace PrinterSetup {
                                 resp.Dispose();
                                 continue;
                             }
+                            if (resp != null) resp.Dispose();
                             throw;
                         }
                         foreach (string n in files.Where(x => x.EndsWith(".zip", StringComparison.OrdinalIgnoreCase)))

@@ -56,7 +56,7 @@ namespace PrinterSetup
                 + "\r\n\r\n※ 호스트에 PC 이름이 안 되면 IP 주소를 넣어 보세요.";
             Controls.Add(info);
             Button copy = Theme.Secondary("입력값 복사", 20, 366, 108, 36);
-            copy.Click += delegate { try { Clipboard.SetText(info.Text); } catch { } };
+            copy.Click += delegate { try { Clipboard.SetText(info.Text); } catch (Exception ex) { MessageBox.Show(this, "복사하지 못했어요: " + ex.Message, "안내"); } };
             Controls.Add(copy);
             Button ok = Theme.Primary("직접 등록 완료", 264, 366, 126, 36); ok.DialogResult = DialogResult.OK; Controls.Add(ok);
             Button cancel = Theme.Secondary("닫기", 398, 366, 102, 36); cancel.DialogResult = DialogResult.Cancel; Controls.Add(cancel);
@@ -119,7 +119,7 @@ namespace PrinterSetup
             TextBox info = new TextBox { Location = new Point(20, 52), Size = new Size(480, 342), Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Text = text };
             Controls.Add(info);
             Button copy = Theme.Secondary("입력값 복사", 20, 408, 108, 36);
-            copy.Click += delegate { try { Clipboard.SetText(info.Text); } catch { } };
+            copy.Click += delegate { try { Clipboard.SetText(info.Text); } catch (Exception ex) { MessageBox.Show(this, "복사하지 못했어요: " + ex.Message, "안내"); } };
             Controls.Add(copy);
             Button ok = Theme.Primary("직접 설정 완료", 264, 408, 126, 36); ok.DialogResult = DialogResult.OK; Controls.Add(ok);
             Button cancel = Theme.Secondary("닫기", 398, 408, 102, 36); cancel.DialogResult = DialogResult.Cancel; Controls.Add(cancel);

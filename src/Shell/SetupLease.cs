@@ -32,10 +32,10 @@ namespace PrinterSetup
         static SetupLease Enter(int kind)
         {
             if (Depth(kind, 1) > 1) return new SetupLease(null, kind);
-            Mutex mutex = new Mutex(false, kind == 1 ? @"Global\PNRSetup.Install" : @"Global\PNRSetup.ScannerInstall");
-            try { mutex.WaitOne(); }
+            Mutex mutex = null;
+            try { mutex = new Mutex(false, kind == 1 ? @"Global\PNRSetup.Install" : @"Global\PNRSetup.ScannerInstall"); mutex.WaitOne(); }
             catch (AbandonedMutexException) { }
-            catch { Depth(kind, -1); mutex.Dispose(); throw; }
+            catch { Depth(kind, -1); if (mutex != null) mutex.Dispose(); throw; }
             return new SetupLease(mutex, kind);
         }
 

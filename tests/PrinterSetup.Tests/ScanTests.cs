@@ -60,7 +60,8 @@ namespace PrinterSetup.Tests
         }
 
         // FtpConnectionTest on pyftpdlib, then as the FTP panel's [기존 FTP 연결 확인] runs it on this PC's first address:
-        // a folder typed with a trailing separator and a port with a leading zero pass and open the next steps.
+        // a folder typed with a trailing separator and a port with a leading zero pass and open the next steps;
+        // a saved profile that can't be read keeps its message in the server line.
         [Fact]
         public void FtpConnectionTest_WritesIntoTheFolderReportsAWrongPasswordAndOpensThePanelsNextSteps()
         {
@@ -83,6 +84,22 @@ namespace PrinterSetup.Tests
                 Assert.True(TestUi.WaitFor(() => TestUi.Field<TextBox>(ftp, "txtPath").Enabled));
                 Assert.Equal("기존 FTP 로그인·선택한 저장 위치 확인 정상", detail.Text);
                 Assert.True(TestUi.Field<Button>(ftp, "btnTest").Enabled);
+
+                string saved = File.Exists(FtpProfile.FileName) ? File.ReadAllText(FtpProfile.FileName) : null;
+                Directory.CreateDirectory(Path.GetDirectoryName(FtpProfile.FileName));
+                File.WriteAllText(FtpProfile.FileName, "<ftp><port>x</port></ftp>");
+                try
+                {
+                    var fresh = new FtpScanPanel(shell);
+                    TestUi.Call(fresh, "LoadServerProfile");
+                    var server = TestUi.Field<Label>(fresh, "lblServer");
+                    Assert.False(TestUi.WaitFor(() => server.Text != "FTP 저장 설정을 확인해 주세요.", 1500));
+                }
+                finally
+                {
+                    if (saved == null) File.Delete(FtpProfile.FileName);
+                    else File.WriteAllText(FtpProfile.FileName, saved);
+                }
             }
         }
 
